@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace Spine.MVVM.View;
+
+public partial class RegisterView : UserControl
+{
+    public RegisterView()
+    {
+        // Loads the markup, whose compiled bindings expect a LoginViewModel data context.
+        InitializeComponent();
+    }
+}
