@@ -8,8 +8,6 @@ using Spine.Service.Calibration;
 using Spine.Service.Communication;
 using Spine.Service.Communication.Osc;
 using Spine.Service.Communication.Serial;
-using Spine.Service.Communication.Grpc;
-using Spine.Service.Communication.Serial.FirmwareVersion;
 using Spine.Service.Communication.Serial.Parsing;
 using Spine.Service.Communication.Serial.Processing;
 using Spine.Service.Communication.Http;
@@ -65,7 +63,6 @@ internal static class ServiceCollectionExtensions
         services.AddSingleton<ISerialMessageParser, SerialMessageParser>();
         services.AddSingleton<ISerialDataProcessor, SerialDataProcessor>();
         services.AddSingleton<ISerialCommandSender, SerialCommandSender>();
-        services.AddSingleton<IFirmwareVersionService, FirmwareVersionService>();
         // Ports are listed through the desktop enumerator. The serial port manager and watcher
         // that depend on it share this one instance.
         services.AddSingleton<ISerialPortEnumerator, DesktopSerialPortEnumerator>();
@@ -81,16 +78,12 @@ internal static class ServiceCollectionExtensions
     {
         services.AddSingleton<IOscManager, OscManager>();
         services.AddSingleton<IOscMessageSender, OscMessageSender>();
-        services.AddSingleton<IGrpcSensorService, GrpcSensorService>();
         return services;
     }
 
     /// <summary>韌體升級：韌體燒錄、軸頸韌體升級、韌體相容性。</summary>
     public static IServiceCollection AddSpineFirmware(this IServiceCollection services)
     {
-        services.AddSingleton<IFirmwareFlashService, FirmwareFlashService>();
-        services.AddSingleton<IAxisFirmwareUpdateService, AxisFirmwareUpdateService>();
-        services.AddSingleton<IFirmwareCompatService, FirmwareCompatService>();
         return services;
     }
 
@@ -135,9 +128,6 @@ internal static class ServiceCollectionExtensions
     /// <summary>平台運行側服務：USB 權限、資料夾選擇、應用更新、URL 開啟、Linux udev 設定。</summary>
     public static IServiceCollection AddSpinePlatform(this IServiceCollection services)
     {
-        // The Android USB permission interface is bound to a dummy implementation, so desktop
-        // consumers can still take it as a dependency.
-        services.AddSingleton<IAndroidUsbPermissionService, DummyUsbPermissionService>();
         services.AddSingleton<IFolderPickerService, DesktopFolderPickerService>();
         services.AddSingleton<IAppUpdateService, VelopackAppUpdateService>();
         services.AddSingleton<IUrlOpenerService, UrlOpenerService>();
@@ -155,7 +145,6 @@ internal static class ServiceCollectionExtensions
         // leftover input.
         services.AddTransient<LoginViewModel>();
         services.AddTransient<RegisterViewModel>();
-        services.AddSingleton<FirmwareCompatViewModel>();
         services.AddSingleton<AppUpdateViewModel>();
         services.AddSingleton<MainViewModel>();
         services.AddSingleton<HomeViewModel>();

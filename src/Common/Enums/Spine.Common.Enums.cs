@@ -1,20 +1,5 @@
 namespace Spine.Common.Enums
 {
-    /// <summary>
-    /// Classifies connected hardware as a receiver or a glove.
-    /// </summary>
-    public enum DeviceKind
-    {
-        /// <summary>
-        /// Unknown is -1 so the default 0 of a fresh value means AtlasReceiver, not Unknown.
-        /// </summary>
-        Unknown      = -1,
-        AtlasReceiver =  0,
-        AtlasGlove    =  1,
-        AxisReceiver  =  2,
-        AxisGlove     =  3,
-    }
-
     public static class DeviceKindExtensions
     {
         /// <summary>
@@ -25,17 +10,6 @@ namespace Spine.Common.Enums
 
         public static bool IsGlove(this DeviceKind kind) =>
             kind == DeviceKind.AtlasGlove || kind == DeviceKind.AxisGlove;
-    }
-
-    /// <summary>
-    /// User-facing hand side.
-    ///
-    /// Left = 0, Right = 1.
-    /// </summary>
-    public enum HandSide
-    {
-        Left  = 0,
-        Right = 1,
     }
 
     public static class HandSideExtensions

@@ -7,7 +7,7 @@ using Avalonia.Media.Imaging;
 
 namespace Spine.MVVM.View;
 
-public class AtlasDeviceControl : UserControl
+public partial class AtlasDeviceControl : UserControl
 {
     /// <summary>
     /// Defaults to true, so a card with no value set counts as the left glove.
@@ -19,11 +19,6 @@ public class AtlasDeviceControl : UserControl
     {
         // Loads the .axaml markup; this must run before the card is shown.
         InitializeComponent();
-    }
-
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
     }
 
     public bool IsLeftGlove

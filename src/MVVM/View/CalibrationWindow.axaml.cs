@@ -19,6 +19,11 @@ public partial class CalibrationWindow : Window
     public CalibrationWindow()
     {
         InitializeComponent();
+        Opened += OnOpened;
+        Closing += OnClosing;
+        DataContextChanged += OnDataContextChanged;
+        AddHandler(KeyDownEvent, OnPreviewKeyDown, RoutingStrategies.Tunnel);
+        AddHandler(KeyUpEvent, OnPreviewKeyUp, RoutingStrategies.Tunnel);
     }
 
     private void OnPreviewKeyDown(object? sender, KeyEventArgs e)
@@ -67,7 +72,7 @@ public partial class CalibrationWindow : Window
         // "Shown" then plays the fade and scale transitions instead of appearing already finished.
         Dispatcher.UIThread.Post(() =>
         {
-            FindControl<Border>("PopupRoot")?.Classes.Add("Shown");
+            this.FindControl<Border>("PopupRoot")?.Classes.Add("Shown");
         }, DispatcherPriority.Render);
         RemoveWindowsSystemBorder();
     }

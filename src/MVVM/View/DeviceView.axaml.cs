@@ -6,19 +6,42 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
 using Spine.Common.Enums;
+using Spine.MVVM.Model.Glove;
 using Spine.MVVM.ViewModel;
 
 namespace Spine.MVVM.View;
 
-public class DeviceView : UserControl
+public partial class DeviceView : UserControl
 {
-	// ReSharper disable once RedundantNameQualifier
-	[System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.20.0")]
-	internal UserControl? root;
-
 	public DeviceView()
 	{
 		InitializeComponent();
+	}
+
+	private DeviceViewModel? _viewModel;
+
+	// The feedback panel takes its own view model from DI; the Device tab tells it which glove.
+	protected override void OnDataContextChanged(EventArgs e)
+	{
+		base.OnDataContextChanged(e);
+		if (_viewModel != null)
+		{
+			_viewModel.FeedbackOpened -= OnFeedbackOpened;
+			_viewModel.FeedbackClosed -= FeedbackPanel.Clear;
+		}
+		_viewModel = DataContext as DeviceViewModel;
+		if (_viewModel != null)
+		{
+			_viewModel.FeedbackOpened += OnFeedbackOpened;
+			_viewModel.FeedbackClosed += FeedbackPanel.Clear;
+		}
+	}
+
+	private void OnFeedbackOpened(GloveDevice device, HandSide side)
+	{
+		FeedbackPanel.Initialize(device, side);
+		// Esc closes the panel, so the view takes the keyboard focus.
+		Focus();
 	}
 
 	private void DeviceView_KeyDown(object? sender, KeyEventArgs e)
@@ -27,17 +50,5 @@ public class DeviceView : UserControl
 		{
 			vm.CloseFeedback();
 		}
-	}
-
-	// ReSharper disable once RedundantNameQualifier
-	[System.CodeDom.Compiler.GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.20.0")]
-	[ExcludeFromCodeCoverage]
-	public void InitializeComponent(bool loadXaml = true)
-	{
-		if (loadXaml)
-		{
-			Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-		}
-		root = this.FindControl<Avalonia.Controls.UserControl>("root");
 	}
 }

@@ -28,7 +28,7 @@ public class HandGlControl : OpenGlControlBase
     private int _wristNodeIndex = -1;
 
     public HandSide Side { get => _side; set => _side = value; }
-    private Spine.Common.Enums.HandRenderMode _renderMode = Spine.Common.Enums.HandRenderMode.Rigid;
+    private Spine.Common.Enums.HandRenderMode _renderMode = Spine.Common.Enums.HandRenderMode.RigidUrdf;
     public HandRenderMode RenderMode
     {
         get => _renderMode;

@@ -1,21 +1,15 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Threading;
-using Spine.GL;
-using Spine.MVVM;
+using Microsoft.Extensions.DependencyInjection;
+using Spine.Common.Enums;
 using Spine.MVVM.ViewModel;
-using Spine.Service.Gl;
-using Spine.Service.Options;
 using Spine.Service.Recording;
-using Spine.Service.Style;
 using System;
 using System.Numerics;
 using System.Threading.Tasks;
 using Avalonia;
-using QuaternionF = Spine.GL.Fbx.QuaternionF;
-using Vector3F = Spine.GL.Fbx.Vector3F;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
@@ -57,53 +51,222 @@ public partial class HandVisualizationView : UserControl
     }
   }
 
+  private HandVisualizationViewModel? _vm;
+  private FingerBarHandle[] _leftFingerBars = [], _rightFingerBars = [];
+  private PoseBarHandle[] _leftPoseBars = [], _rightPoseBars = [];
+  private Point? _orbitFrom;
+
   public HandVisualizationView()
   {
     InitializeComponent();
-  }
-
-  private void InitializeComponent()
-  {
-    AvaloniaXamlLoader.Load(this);
+    // HandGlControl defaults to the left hand; the right panel loads the right meshes.
+    RightGlControl.Side = HandSide.Right;
+    foreach (var gl in new[] { LeftGlControl, RightGlControl })
+    {
+      // Dragging on a hand panel orbits its camera.
+      gl.PointerPressed += (_, e) => _orbitFrom = e.GetPosition(this);
+      gl.PointerReleased += (_, _) => _orbitFrom = null;
+      gl.PointerMoved += (_, e) =>
+      {
+        if (_orbitFrom is not { } from) return;
+        var to = e.GetPosition(this);
+        gl.ApplyOrbitDelta((float)(to.X - from.X), (float)(to.Y - from.Y));
+        _orbitFrom = to;
+      };
+    }
   }
 
   protected override void OnDataContextChanged(EventArgs e)
   {
     base.OnDataContextChanged(e);
 
-    if (DataContext is HandVisualizationViewModel vm)
+    if (_vm != null)
     {
-      vm.GlPanel.GlInitialized += ver => vm.OnGlInitialized(ver);
-      vm.GlPanel.SetExternalRenderHost(HandVisualizationGlHost);
-
-      vm.PropertyChanged += (_, args) =>
-      {
-        // Meshes are loaded only when IsLoaded turns true, not when it turns false.
-        if (args.PropertyName == nameof(vm.IsLoaded) && vm.IsLoaded)
-        {
-          LoadMeshes(vm);
-        }
-        else if (args.PropertyName == nameof(vm.UseSkinnedFbxHand))
-        {
-          ApplyRenderMode(vm);
-        }
-      };
+      _vm.PropertyChanged -= OnVmPropertyChanged;
+      _vm.JointDefsChanged -= LoadMeshes;
+      _vm.FrameUpdated -= OnFrameUpdated;
     }
+    _vm = DataContext as HandVisualizationViewModel;
+    if (_vm is not { } vm) return;
+
+    vm.PropertyChanged += OnVmPropertyChanged;
+    vm.JointDefsChanged += LoadMeshes;
+    vm.FrameUpdated += OnFrameUpdated;
+    vm.ShowSavePicker = ShowSavePickerAsync;
+    vm.ShowOpenPicker = ShowOpenPickerAsync;
+    vm.OpenCalibration = OpenCalibrationAsync;
+    LeftGlControl.GlDiagCallback = vm.OnGlDiagnostic;
+    RightGlControl.GlDiagCallback = vm.OnGlDiagnostic;
+    LoadMeshes(HandSide.Left);
+    LoadMeshes(HandSide.Right);
+    ApplyRenderMode();
+    ApplyConnection();
+    BuildValueRows();
   }
 
   protected override void OnLoaded(RoutedEventArgs e)
   {
     base.OnLoaded(e);
-    HandVisualizationGlHost.Focus();
+    LeftGlControl.Focus();
+    _vm?.Start();
   }
 
-  /// <summary>
-  /// The vitality bars are rebuilt on every size change.
-  /// </summary>
-  private void VitalityBarsPanel_SizeChanged(object? sender, SizeChangedEventArgs e)
+  private HandGlControl Gl(HandSide side) => side == HandSide.Left ? LeftGlControl : RightGlControl;
+
+  private void LoadMeshes(HandSide side)
   {
-    CreateVitalityBarsUI();
+    if (_vm?.JointDefs(side) is { } defs) Gl(side).LoadMeshes(defs);
   }
+
+  private void ApplyRenderMode()
+  {
+    var mode = _vm?.IsSkinnedFbxEnabled == true ? HandRenderMode.SkinnedFbx : HandRenderMode.RigidUrdf;
+    LeftGlControl.RenderMode = mode;
+    RightGlControl.RenderMode = mode;
+  }
+
+  /// <summary>Status dots and disconnected overlays; a playback shows both hands.</summary>
+  private void ApplyConnection()
+  {
+    if (_vm is not { } vm) return;
+    LeftStatusDot.Fill = ColorBrush(vm.IsLeftConnected ? 0xFF4CAF50 : 0xFF555555);
+    RightStatusDot.Fill = ColorBrush(vm.IsRightConnected ? 0xFF4CAF50 : 0xFF555555);
+    LeftDisconnectedOverlay.IsVisible = !vm.IsLeftConnected && !vm.IsPlaybackMode;
+    RightDisconnectedOverlay.IsVisible = !vm.IsRightConnected && !vm.IsPlaybackMode;
+  }
+
+  private void OnVmPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+  {
+    switch (e.PropertyName)
+    {
+      case nameof(HandVisualizationViewModel.IsSkinnedFbxEnabled):
+        ApplyRenderMode();
+        break;
+      case nameof(HandVisualizationViewModel.IsLeftConnected):
+      case nameof(HandVisualizationViewModel.IsRightConnected):
+      case nameof(HandVisualizationViewModel.IsPlaybackMode):
+        ApplyConnection();
+        break;
+      case null or "":
+        // Language change: the row labels are rebuilt in the new language.
+        BuildValueRows();
+        break;
+    }
+  }
+
+  private void OnFrameUpdated()
+  {
+    if (_vm is not { } vm) return;
+    foreach (var side in new[] { HandSide.Left, HandSide.Right })
+    {
+      Gl(side).WorldTransforms = vm.World(side);
+      Gl(side).RequestRedraw();
+      var curls = vm.FingerCurls(side);
+      var fingers = side == HandSide.Left ? _leftFingerBars : _rightFingerBars;
+      for (int i = 0; i < fingers.Length && i < curls.Length; i++)
+      {
+        fingers[i].Scale.ScaleX = curls[i];
+        fingers[i].Fill.Background = ColorBrush(curls[i] >= 0.5f ? 0xFFFF7500 : 0xFF4CAF50);
+        fingers[i].StateLabel.Text = vm.FingerStateText(curls[i]);
+      }
+      var scores = vm.PoseScores(side);
+      var poses = side == HandSide.Left ? _leftPoseBars : _rightPoseBars;
+      for (int i = 0; i < poses.Length && i < scores.Length; i++)
+      {
+        poses[i].Scale.ScaleX = scores[i];
+        poses[i].Fill.Background = ColorBrush(scores[i] >= 0.8f ? 0xFFFF7500 : 0xFF90CAF9);
+        poses[i].ScoreLabel.Text = $"{scores[i]:P0}";
+      }
+    }
+    // The REC dot blinks twice a second while recording.
+    RecDot.Opacity = Environment.TickCount64 / 500 % 2 == 0 ? 1 : 0.3;
+  }
+
+  private void BuildValueRows()
+  {
+    if (_vm is not { } vm) return;
+    foreach (var rows in new[] { LeftFingerRows, RightFingerRows, LeftPoseRows, RightPoseRows }) rows.Children.Clear();
+    _leftFingerBars = vm.FingerLabels.Select(l => { var r = BarRow(LeftFingerRows, l); return new FingerBarHandle(r.Scale, r.Fill, r.Label); }).ToArray();
+    _rightFingerBars = vm.FingerLabels.Select(l => { var r = BarRow(RightFingerRows, l); return new FingerBarHandle(r.Scale, r.Fill, r.Label); }).ToArray();
+    _leftPoseBars = vm.PoseLabels.Select(l => { var r = BarRow(LeftPoseRows, l); return new PoseBarHandle(r.Scale, r.Fill, r.Label); }).ToArray();
+    _rightPoseBars = vm.PoseLabels.Select(l => { var r = BarRow(RightPoseRows, l); return new PoseBarHandle(r.Scale, r.Fill, r.Label); }).ToArray();
+  }
+
+  /// <summary>Adds "name [bar] value" to a row panel; the bar fill scales from its left edge.</summary>
+  private static (ScaleTransform Scale, Border Fill, TextBlock Label) BarRow(StackPanel rows, string name)
+  {
+    var scale = new ScaleTransform(0, 1);
+    var fill = new Border { RenderTransform = scale, RenderTransformOrigin = new RelativePoint(0, 0.5, RelativeUnit.Relative), CornerRadius = new CornerRadius(2) };
+    var label = new TextBlock { [Grid.ColumnProperty] = 2, Foreground = ColorBrush(0xFF909090), FontSize = 11, MinWidth = 40 };
+    rows.Children.Add(new Grid
+    {
+      ColumnDefinitions = new ColumnDefinitions("64,*,Auto"),
+      ColumnSpacing = 6,
+      Children =
+      {
+        new TextBlock { Text = name, Foreground = ColorBrush(0xFF909090), FontSize = 11 },
+        new Border { [Grid.ColumnProperty] = 1, Height = 6, Background = ColorBrush(0xFF2A2A2A), CornerRadius = new CornerRadius(2), VerticalAlignment = VerticalAlignment.Center, Child = fill },
+        label,
+      },
+    });
+    return (scale, fill, label);
+  }
+
+  private void PlaybackSlider_PointerReleased(object? sender, PointerReleasedEventArgs e)
+  {
+    _vm?.Seek(PlaybackSlider.Value);
+  }
+
+  /// <summary>Opens the calibration window for a hand, as the glove card does.</summary>
+  private async Task OpenCalibrationAsync(HandSide side)
+  {
+    if (Application.Current is not App { Services: not null } app)
+      return;
+
+    CalibrationViewModel calibVm = app.Services.GetRequiredService<CalibrationViewModel>();
+    calibVm.Start(side);
+    CalibrationWindow win = new() { DataContext = calibVm };
+    if (TopLevel.GetTopLevel(this) is Window owner)
+      await win.ShowDialog(owner);
+    else
+      win.Show();
+  }
+
+  public async Task<string?> ShowOpenPickerAsync(string title, string[] filters)
+  {
+    var topLevel = TopLevel.GetTopLevel(this);
+    if (topLevel == null) return null;
+
+    var files = await topLevel.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+    {
+      Title = title,
+      FileTypeFilter = ParseFileFilters(filters),
+      AllowMultiple = false,
+    });
+    return files.Count > 0 ? files[0].Path.LocalPath : null;
+  }
+
+  /// <summary>Each filter is "Name|*.ext;*.ext2".</summary>
+  private static IReadOnlyList<FilePickerFileType> ParseFileFilters(string[] filters) =>
+    filters.Select(f => f.Split('|')).Select(p => new FilePickerFileType(p[0]) { Patterns = p[1].Split(';') }).ToList();
+
+  private static Button MakeRecordStyleButton(string text)
+  {
+    var button = new Button
+    {
+      Content = text,
+      HorizontalAlignment = HorizontalAlignment.Stretch,
+      HorizontalContentAlignment = HorizontalAlignment.Center,
+      Padding = new Thickness(12, 6, 12, 6),
+    };
+    button.Classes.Add("RecordBtn");
+    return button;
+  }
+
+  private static string HandSegmentLabel(string hand, double coverage) => $"{hand} {coverage:P0}";
+
+  private static void StyleSegmentButton(Button button, bool selected) =>
+    button.Background = ColorBrush(selected ? 0xFFFF7500 : 0xFF3A3A3A);
 
   public async Task<string?> ShowSavePickerAsync(string title, string[] filters, string suggestedFileName)
   {

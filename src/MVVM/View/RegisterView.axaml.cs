@@ -6,7 +6,7 @@ public partial class RegisterView : UserControl
 {
     public RegisterView()
     {
-        // Loads the markup, whose compiled bindings expect a LoginViewModel data context.
+        // Loads the markup, whose compiled bindings expect a RegisterViewModel data context.
         InitializeComponent();
     }
 }

@@ -206,7 +206,7 @@ namespace Spine.MVVM.ViewModel
             var permissionState = await _updateService.EnsureInstallPermissionAsync();
             // Both states stop the flow before any download; Unavailable additionally switches the
             // notice text to explain how to lift the block instead of how to grant permission.
-            if (permissionState is AppUpdatePermissionState.Required or AppUpdatePermissionState.Unavailable)
+            if (permissionState is AppUpdatePermissionState.RequestedUserAction or AppUpdatePermissionState.Unavailable)
             {
                 NeedsInstallPermission = true;
                 IsInstallPermissionUnavailable = permissionState == AppUpdatePermissionState.Unavailable;

@@ -301,7 +301,7 @@ public partial class CalibrationViewModel : ObservableObject
         switch (UiPhase)
         {
             case CalibUiPhase.Idle:
-                _hand.CalibGoToStep(TargetSide, CalibrationStep.Flat);
+                if (!_hand.CalibGoToStep(TargetSide, CalibrationStep.Flat)) return;
                 CurrentStep = CalibrationStep.Flat;
                 UiPhase = CalibUiPhase.Ready;
                 break;
@@ -434,5 +434,3 @@ public partial class CalibrationViewModel : ObservableObject
         return idx <= 0 ? CalibrationStep.Idle : VisualOrder[idx - 1];
     }
 }
-
-public enum CalibUiPhase { Idle, Ready, Capturing, Processing, StepDone, Failed, SessionDone }

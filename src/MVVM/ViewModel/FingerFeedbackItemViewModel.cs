@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using Avalonia.Controls;
 using Avalonia.Media;
 using Spine.Common.Enums;
-using Spine.Services;
 
 namespace Spine.MVVM.ViewModel;
 

@@ -38,11 +38,11 @@ namespace Spine.MVVM.ViewModel
         }
 
         /// <summary>
-        /// Axis and MiniAxis share one picture; any other kind, or no device, shows the Atlas
+        /// Axis gloves and receivers share one picture; any other kind, or no device, shows the Atlas
         /// picture.
         /// </summary>
         public string BaseGloveImagePath =>
-            FeedbackDevice?.Kind is DeviceKind.Axis or DeviceKind.MiniAxis
+            FeedbackDevice?.Kind is DeviceKind.AxisGlove or DeviceKind.AxisReceiver
                 ? "avares://Spine/Assets/Images/Axis_Feedback.png"
                 : "avares://Spine/Assets/Images/Atlas_Feedback.png";
 

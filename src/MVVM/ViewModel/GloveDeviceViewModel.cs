@@ -79,14 +79,14 @@ namespace Spine.MVVM.ViewModel
 
         public string GloveTitleText => _gloveDevice?.Kind switch
         {
-            DeviceKind.Atlas or DeviceKind.AtlasPro => _localizationService.GetString("Glove_Title_Atlas"),
-            DeviceKind.Indie or DeviceKind.Tomcat => _localizationService.GetString("Glove_Title_Axis"),
+            DeviceKind.AtlasGlove or DeviceKind.AtlasReceiver => _localizationService.GetString("Glove_Title_Atlas"),
+            DeviceKind.AxisGlove or DeviceKind.AxisReceiver => _localizationService.GetString("Glove_Title_Axis"),
             _ => _localizationService.GetString("Glove_Title"),
         };
 
         public Bitmap GloveIcon => _gloveDevice?.Kind switch
         {
-            DeviceKind.Indie or DeviceKind.Tomcat => _axisGloveIcon,
+            DeviceKind.AxisGlove or DeviceKind.AxisReceiver => _axisGloveIcon,
             _ => _atlasGloveIcon,
         };
 
@@ -165,13 +165,13 @@ namespace Spine.MVVM.ViewModel
 
         public bool IsFeedbackSupported => _gloveDevice?.Kind switch
         {
-            DeviceKind.Atlas or DeviceKind.AtlasPro or DeviceKind.Tomcat or DeviceKind.Indie => true,
+            DeviceKind.AtlasGlove or DeviceKind.AtlasReceiver or DeviceKind.AxisGlove or DeviceKind.AxisReceiver => true,
             _ => false,
         };
 
         public bool IsPingSupported => _gloveDevice?.Kind switch
         {
-            DeviceKind.Atlas or DeviceKind.AtlasPro or DeviceKind.Tomcat or DeviceKind.Indie => true,
+            DeviceKind.AtlasGlove or DeviceKind.AtlasReceiver or DeviceKind.AxisGlove or DeviceKind.AxisReceiver => true,
             _ => false,
         };
 

@@ -261,8 +261,8 @@ public partial class RootViewModel : ViewModelBase
             StopBackgroundRefreshLoop();
         }
 
-        // The licence monitor is stopped here and nothing in this class starts it again.
-        _licenseMonitorService.Stop();
+        // The licence monitor runs for an online session only; Start stops it for any other.
+        _licenseMonitorService.Start();
         // The time guard runs in both online and offline mode.
         _offlineTimeGuardService.Start();
         await ShowMain();
@@ -393,6 +393,7 @@ public partial class RootViewModel : ViewModelBase
                 !string.IsNullOrWhiteSpace(_userService.AccessToken))
             {
                 _heartbeatService.Start();
+                _licenseMonitorService.Start();
                 await RefreshMainTabsIfVisibleAsync();
                 StartBackgroundRefreshLoop();
             }

@@ -13,8 +13,9 @@ namespace Spine.Service.AppUpdate
     {
         /// <summary>
         /// Absolute URL, so a BaseAddress on the injected client has no effect.
+        /// SPINE_RELEASE_NOTES_URL points it elsewhere (e.g. the account-server stand-in).
         /// </summary>
-        private const string NotesUrl = "https://www.vendor.example/api/download/notes";
+        private static readonly string NotesUrl = Environment.GetEnvironmentVariable("SPINE_RELEASE_NOTES_URL") ?? "https://www.vendor.example/api/download/notes";
 
         private readonly HttpClient _client;
 

@@ -203,11 +203,11 @@ namespace Spine.Service.Device
                    if (t.Source == State.WaitingForData)
                    {
                        // Ready does its connect work only when first reached from WaitingForData.
-                       // Returning from Busy or a recovering state does not call OnConnect again
-                       // or reset the status.
+                       // Returning from Busy or a recovering state does not call OnConnect again.
                        _serialPortManager.OnConnect(_portName); //we allow the data to be consumed in fs manager
-                       OnReady();
                    }
+                   // Every entry shows Connected again, also after a NaN or degenerate episode.
+                   OnReady();
                }))
                .Permit(Trigger.CmdReq, State.Busy)
                .Permit(Trigger.NaN, State.RecoveringNaN)

@@ -13,12 +13,15 @@ public class GloveDeviceStateService : IGloveDeviceStateService
         _serialPortManager = serialPortManager;
     }
 
+    public bool IsConnectBlocked { get; set; }
+
     /// <summary>
     /// The state machine moves before the port opens; if Fire throws on an invalid transition, the
     /// port is never opened.
     /// </summary>
     public void Connect(GloveDevice device)
     {
+        if (IsConnectBlocked) return;
         device.Fsm.Fire(GloveDeviceFsm.Trigger.Connect);
         device.Connect();
 

@@ -45,4 +45,9 @@ public interface IGloveDeviceStateService
     /// <param name="device">확인할 디바이스</param>
     /// <returns>연결 여부</returns>
     bool IsConnected(GloveDevice device);
+
+    /// <summary>
+    /// While true (licence invalid), Connect does nothing.
+    /// </summary>
+    bool IsConnectBlocked { get; set; }
 }

@@ -173,7 +173,7 @@ public partial class HandSdkService : IHandSdkService, IDisposable
     /// <summary>Solved joint-angle scalars from the handle that last updated this side,
     /// excluding the root-mount slots. Reads only the retained Q, never solves; empty
     /// when this side has not solved yet.</summary>
-    public (string[] JointIds, float[] Q) GetJointScalars(HandSide side)
+    public (string[] names, float[] values) GetJointScalars(HandSide side)
     {
         lock (_updateLock)
         {
@@ -268,9 +268,8 @@ public partial class HandSdkService : IHandSdkService, IDisposable
             }
 
             // Identity sensor rotations = the model's rest; a few IK steps converge to it.
-            const int SENSOR_COUNT = 24;
-            var zero = new float[SENSOR_COUNT];
-            // Unit quaternions, one per four-float group: 24 floats give six sensors each set to
+            var zero = new float[rest.SensorCount * 4];
+            // Unit quaternions, one per four-float group: every sensor of the model is set to
             // (1,0,0,0), assuming w comes first. Any length other than a multiple of four would
             // leave a partial group.
             for (int i = 0; i < zero.Length; i += 4) zero[i] = 1f;
@@ -294,7 +293,7 @@ public partial class HandSdkService : IHandSdkService, IDisposable
 
         var handle = device?.Kind switch
         {
-            DeviceKind.AngleGlove or DeviceKind.AtlasGlove => _device[(int)side, 0],
+            DeviceKind.AtlasGlove => _device[(int)side, 0],
             DeviceKind.AxisGlove => _device[(int)side, 1],
             _ => null,
         };
@@ -316,14 +315,14 @@ public partial class HandSdkService : IHandSdkService, IDisposable
 
     #region Calibration
 
-    // Step Intro resolves and latches the target; the other steps and the query
+    // Step Idle resolves and latches the target; the other steps and the query
     // verbs use the latched one.
 
     public bool CalibGoToStep(HandSide side, CalibrationStep step)
     {
         lock (_updateLock)
         {
-            var handle = step == CalibrationStep.Intro
+            var handle = step == CalibrationStep.Idle
                 ? ResolveAndLatchTarget(side)
                 : CalibTarget(side);
             return handle != null && handle.CalibGoToStep((int)step);
@@ -334,7 +333,7 @@ public partial class HandSdkService : IHandSdkService, IDisposable
     {
         lock (_updateLock)
         {
-            // Starting a capture re-resolves the target, so a device swapped since Intro is picked
+            // Starting a capture re-resolves the target, so a device swapped since Idle is picked
             // up; stopping a capture goes to the handle that was latched.
             var handle = on ? ResolveAndLatchTarget(side) : CalibTarget(side);
             handle?.CalibCapture(on);
@@ -346,8 +345,8 @@ public partial class HandSdkService : IHandSdkService, IDisposable
         lock (_updateLock)
         {
             var handle = CalibTarget(side);
-            // With no latched target, the reported step is Intro.
-            return handle == null ? CalibrationStep.Intro : (CalibrationStep)handle.CalibStep();
+            // With no latched target, the reported step is Idle.
+            return handle == null ? CalibrationStep.Idle : (CalibrationStep)handle.CalibStep();
         }
     }
 
@@ -381,17 +380,17 @@ public partial class HandSdkService : IHandSdkService, IDisposable
     {
         lock (_updateLock)
         {
-            // Falls back to resolving from the device kind when no Intro step has latched a target
+            // Falls back to resolving from the device kind when no Idle step has latched a target
             // yet, so a re-anchor can run without restarting calibration.
             var handle = CalibTarget(side) ?? ResolveAndLatchTarget(side);
             if (handle == null) return false;
 
-            // A failed calibration is recaptured only on A_POSE; otherwise re-anchor in place.
+            // A failed calibration is recaptured only on Flat; otherwise re-anchor in place.
             if (handle.CalibPhase() == Service.HandSDK.CalibPhase.Failed)
             {
-                // Only a failure on the A_POSE step can be recaptured; a failure on any other step
+                // Only a failure on the Flat step can be recaptured; a failure on any other step
                 // returns false and leaves the handle as it is.
-                if (handle.CalibStep() != (int)CalibrationStep.APose) return false;
+                if (handle.CalibStep() != (int)CalibrationStep.Flat) return false;
                 handle.CalibCapture(true);
             }
             else

@@ -35,7 +35,7 @@ namespace Spine.Service.HandVisualization
         {
             // The input array itself is returned, not a copy. Callers must not change it expecting
             // the source to stay intact.
-            if (to == HandCoordinateSystem.NativeRightHanded && order == QuatComponentOrder.Wxyz)
+            if (to == HandCoordinateSystem.RightHanded && order == QuatComponentOrder.Wxyz)
             {
                 return wxyzFlat;
             }

@@ -60,8 +60,8 @@ public class LocalizationBindingSource : INotifyPropertyChanged
 
     private void OnLanguageChanged()
     {
-        // "Item[]" is the property name that signals all indexer bindings at once.
-        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item[]"));
+        // "Item" (the indexer's name) is what Avalonia's indexer bindings listen for.
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Item"));
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;

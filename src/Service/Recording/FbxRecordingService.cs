@@ -11,16 +11,3 @@ public enum HandExportSelection
     LeftOnly,
     RightOnly
 }
-
-/// <summary>
-/// Rotation order used to turn quaternions into Euler angles on export.
-/// </summary>
-public enum FbxEulerOrder
-{
-    XYZ,
-    XZY,
-    YZX,
-    YXZ,
-    ZXY,
-    ZYX
-}

@@ -51,16 +51,6 @@ public class AtlasFirmwareReportResponse
     public string UpdatedAt { get; set; } = string.Empty;
 }
 
-/// <summary>
-/// Atlas firmware serial check and firmware download/report - server communication
-/// </summary>
-public interface IAtlasFirmwareService
-{
-    Task<ApiResult<AtlasSerialCheckResponse>> CheckSerialAsync(string serial, string version, CancellationToken ct = default);
-    Task<ApiResult<byte[]>> DownloadFirmwareAsync(string serialNum, CancellationToken ct = default);
-    Task<ApiResult<AtlasFirmwareReportResponse>> ReportFirmwareAsync(string serialNum, string version, CancellationToken ct = default);
-}
-
 public class AtlasFirmwareService : ApiServiceBase, IAtlasFirmwareService
 {
     private readonly ILogManager _logManager;

@@ -35,7 +35,7 @@ public class AuthService : ApiServiceBase, IAuthService
 
         try
         {
-            var result = await SendAsync<LoginResponse>(httpRequest, withAuthorization: false);
+            var result = await SendAsync<LoginResponse>(httpRequest, allowAutoRefresh: false);
             // Success is always reported as 200 because SendAsync returning at all is treated as a
             // successful response.
             return ApiResult<LoginResponse>.Success(HttpStatusCode.OK, result);
@@ -62,7 +62,7 @@ public class AuthService : ApiServiceBase, IAuthService
 
         try
         {
-            var result = await SendAsync<RefreshResponse>(httpRequest, withAuthorization: false);
+            var result = await SendAsync<RefreshResponse>(httpRequest, allowAutoRefresh: false);
             return ApiResult<RefreshResponse>.Success(HttpStatusCode.OK, result);
         }
         catch (ApiException ex)
@@ -77,7 +77,7 @@ public class AuthService : ApiServiceBase, IAuthService
 
         try
         {
-            var result = await SendAsync<BaseResponse>(httpRequest, withAuthorization: true);
+            var result = await SendAsync<BaseResponse>(httpRequest, allowAutoRefresh: true);
             return ApiResult<BaseResponse>.Success(HttpStatusCode.OK, result);
         }
         catch (ApiException ex)
@@ -92,7 +92,7 @@ public class AuthService : ApiServiceBase, IAuthService
 
         try
         {
-            var result = await SendAsync<SSOTicketResponse>(httpRequest, withAuthorization: true);
+            var result = await SendAsync<SSOTicketResponse>(httpRequest, allowAutoRefresh: true);
             return ApiResult<SSOTicketResponse>.Success(HttpStatusCode.OK, result);
         }
         catch (ApiException ex)
@@ -109,7 +109,7 @@ public class AuthService : ApiServiceBase, IAuthService
 
         try
         {
-            var result = await SendAsync<HeartbeatResponse>(httpRequest, withAuthorization: true);
+            var result = await SendAsync<HeartbeatResponse>(httpRequest, allowAutoRefresh: true);
             return ApiResult<HeartbeatResponse>.Success(HttpStatusCode.OK, result);
         }
         catch (ApiException ex)

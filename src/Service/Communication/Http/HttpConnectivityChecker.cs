@@ -3,13 +3,14 @@ using System.Net.Http;
 namespace Spine.Service.Communication.Http;
 
 /// <summary>
-/// Probes a fixed health URL with a 3-second timeout.
+/// Probes the health URL with a 3-second timeout.
 /// </summary>
 public class HttpConnectivityChecker : IConnectivityChecker, IDisposable
 {
     private readonly HttpClient _httpClient;
 
-    private const string HealthCheckUrl = "https://health.example";
+    // SPINE_HEALTH_URL points the probe elsewhere (e.g. the account-server stand-in).
+    private static readonly string HealthCheckUrl = Environment.GetEnvironmentVariable("SPINE_HEALTH_URL") ?? "https://health.example";
 
     public HttpConnectivityChecker()
     {

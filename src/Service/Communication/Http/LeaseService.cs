@@ -23,7 +23,7 @@ public class LeaseService : ApiServiceBase, ILeaseService
 
         try
         {
-            var result = await SendAsync<LeasePublicKeyResponse>(httpRequest, withAuthorization: false);
+            var result = await SendAsync<LeasePublicKeyResponse>(httpRequest, allowAutoRefresh: false);
             return ApiResult<LeasePublicKeyResponse>.Success(HttpStatusCode.OK, result);
         }
         catch (ApiException ex)
@@ -47,7 +47,7 @@ public class LeaseService : ApiServiceBase, ILeaseService
 
         try
         {
-            var result = await SendAsync<IssueLeaseResponse>(httpRequest, withAuthorization: true);
+            var result = await SendAsync<IssueLeaseResponse>(httpRequest, allowAutoRefresh: true);
             return ApiResult<IssueLeaseResponse>.Success(HttpStatusCode.OK, result);
         }
         catch (ApiException ex)

@@ -22,7 +22,7 @@ public class LicenseService : ApiServiceBase, ILicenseService
         {
             // A response that parses is reported as 200 success; LicenseMonitorService further
             // requires licenses to be non-null.
-            var result = await SendAsync<UserLicenseListResponse>(httpRequest, withAuthorization: true);
+            var result = await SendAsync<UserLicenseListResponse>(httpRequest, allowAutoRefresh: true);
             return ApiResult<UserLicenseListResponse>.Success(HttpStatusCode.OK, result);
         }
         catch (ApiException ex)
@@ -38,7 +38,7 @@ public class LicenseService : ApiServiceBase, ILicenseService
 
         try
         {
-            var result = await SendAsync<ActiveSeatResponse>(httpRequest, withAuthorization: true);
+            var result = await SendAsync<ActiveSeatResponse>(httpRequest, allowAutoRefresh: true);
             return ApiResult<ActiveSeatResponse>.Success(HttpStatusCode.OK, result);
         }
         catch (ApiException ex)

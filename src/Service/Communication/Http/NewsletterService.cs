@@ -17,7 +17,8 @@ namespace Spine.Service.Communication.Http
     /// </summary>
     public class NewsletterService : INewsletterService, IDisposable
     {
-        private const string BaseUrl = "https://www.vendor.example";
+        // SPINE_NEWS_BASE_URL points the news list elsewhere (e.g. the account-server stand-in).
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("SPINE_NEWS_BASE_URL") ?? "https://www.vendor.example";
         private const string NewsPath = "/api/news";
 
         private readonly HttpClient _httpClient;

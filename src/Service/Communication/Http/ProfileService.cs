@@ -18,7 +18,7 @@ namespace Spine.Service.Communication.Http
             {
                 // A success result is always reported with 200 OK, whatever 2xx status the server
                 // actually returned.
-                var data = await SendAsync<UserProfileResponseWrapper>(request, includeAuth: true);
+                var data = await SendAsync<UserProfileResponseWrapper>(request, allowAutoRefresh: true);
                 return ApiResult<UserProfileResponseWrapper>.Success(System.Net.HttpStatusCode.OK, data);
             }
             catch (ApiException ex)

@@ -175,7 +175,7 @@ public sealed class AxisQuatHandler
 
         foreach (var kv in quats)
         {
-            if (QuatUtils.IsDegenerate(kv.Value))
+            if (QuatUtils.IsDegenerate(kv.Value, 0))
             {
                 mask |= 1 << kv.Key;
                 // A degenerate channel with no earlier healthy value leaves nothing to hold, so
@@ -341,12 +341,12 @@ public sealed class AxisQuatHandler
         string portName, string frameLabel, HandSide side, int[] order, Dictionary<int, float[]> quats)
     {
         return new QuatChannelHealth.Context(
-            StreakKey: portName + "|" + frameLabel,
+            StateKey: portName + "|" + frameLabel,
             PortName: portName,
-            SourceLabel: "Axis " + frameLabel,
-            Side: side == HandSide.Left ? "Left" : "Right",
-            ChannelName: ch => $"{FingerName(ch)}(payload #{Array.IndexOf(order, ch)})",
-            TryGetQuat: ch => quats.TryGetValue(ch, out var q) ? q : null);
+            Tag: "Axis " + frameLabel,
+            SideLabel: side == HandSide.Left ? "Left" : "Right",
+            ChannelLabel: ch => $"{FingerName(ch)}(payload #{Array.IndexOf(order, ch)})",
+            ChannelQuat: ch => quats.TryGetValue(ch, out var q) ? q : null);
     }
 
     private static string FingerName(int channel) => QuatChannelHealth.FingerName(channel);

@@ -1,0 +1,3 @@
+namespace Spine.MVVM.Model.Localization;
+
+public sealed record LanguageOption(string Code, string DisplayName);

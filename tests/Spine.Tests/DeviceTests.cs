@@ -1,0 +1,198 @@
+using System.Collections.Concurrent;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using Spine.Common.Enums;
+using Spine.MVVM.Model.Glove;
+using Spine.MVVM.View;
+using Spine.MVVM.ViewModel;
+using Spine.Service;
+using Spine.Service.Communication.Serial;
+using Spine.Service.Communication.Serial.Parsing;
+using Spine.Service.Device;
+using Spine.Service.Diagnostics;
+using Spine.Service.HandSDK;
+using Spine.Store;
+using Stubs.Glove;
+using Xunit;
+
+namespace Spine.Tests;
+
+/// <summary>
+/// The Device tab (J14-J16) as the program starts it (App's composition, its serial stack and
+/// port watcher), with glove stand-ins on pseudo-terminals named in SPINE_EXTRA_PORTS.
+/// </summary>
+public class DeviceTests
+{
+    private static IServiceProvider Services => ((App)Application.Current!).Services!;
+
+    private static async Task Until(Func<bool> done, int ms = 5000)
+    {
+        for (int i = 0; i < ms / 20 && !done(); i++) await Task.Delay(20);
+        Assert.True(done());
+    }
+
+    /// <summary>Stand-ins plugged in for one test; unplugged, and gone from the store, at its end.</summary>
+    private sealed class Gloves : IAsyncDisposable
+    {
+        private readonly GlovePty[] _ptys;
+        public readonly ConcurrentQueue<string> Rx = new();
+
+        public Gloves(int count)
+        {
+            _ptys = Enumerable.Range(0, count).Select(_ => new GlovePty()).ToArray();
+            foreach (var pty in _ptys) pty.Received += b => Rx.Enqueue(Convert.ToHexString(b));
+            Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable,
+                string.Join(';', _ptys.Select(p => p.PtyPath + "=AxisGlove")));
+        }
+
+        public GlovePty this[int i] => _ptys[i];
+
+        public async ValueTask DisposeAsync()
+        {
+            foreach (var pty in _ptys) pty.Dispose();
+            Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, null);
+            await Until(() => Services.GetRequiredService<GloveDeviceStore>().RecognizedDevices.Count == 0);
+        }
+    }
+
+    private static async Task<DeviceViewModel> ConnectLeft()
+    {
+        var vm = Services.GetRequiredService<DeviceViewModel>();
+        await Until(() => vm.IsLeftGloveConnected);
+        vm.LeftGlove.ToggleConnectionCommand.Execute(null);
+        await Until(() => vm.LeftGlove.DeviceCommStatus == GloveDeviceCommStatus.Connected);
+        return vm;
+    }
+
+    [AvaloniaFact]
+    public async Task PluggedGlove_ShowsOnTheLeftCard_AndConnectsWithItsBattery()
+    {
+        await using var gloves = new Gloves(1);
+        var vm = Services.GetRequiredService<DeviceViewModel>();
+        var window = new Window { Content = new DeviceView { DataContext = vm } };
+        window.Show();
+
+        await Until(() => vm.IsLeftGloveConnected);
+        Assert.True(vm.IsRightGloveMissing);
+        Assert.Equal(gloves[0].PtyPath, vm.LeftGlove.GloveDevice!.PortName);
+
+        vm.LeftGlove.ToggleConnectionCommand.Execute(null);
+        var battery = $"{gloves[0].Battery}%";
+        await Until(() => window.GetVisualDescendants().OfType<TextBlock>().Any(t => t.Text == battery));
+        Assert.Equal(GloveDeviceCommStatus.Connected, vm.LeftGlove.DeviceCommStatus);
+    }
+
+    [AvaloniaFact]
+    public async Task Swap_ExchangesTheHands_OnlyWhileNoGloveIsConnected()
+    {
+        await using var gloves = new Gloves(2);
+        var vm = Services.GetRequiredService<DeviceViewModel>();
+        await Until(() => vm.IsLeftGloveConnected && vm.IsRightGloveConnected && vm.SwapHandsCommand.CanExecute(null));
+        var (left, right) = (vm.LeftGlove.GloveDevice, vm.RightGlove.GloveDevice);
+
+        vm.SwapHandsCommand.Execute(null);
+        await Until(() => vm.LeftGlove.GloveDevice == right && vm.RightGlove.GloveDevice == left);
+
+        vm.LeftGlove.ToggleConnectionCommand.Execute(null);
+        await Until(() => !vm.SwapHandsCommand.CanExecute(null));
+    }
+
+    [AvaloniaFact]
+    public async Task Bell_SendsThePing_AndTheSwitchSetsTheCalibrationFlag()
+    {
+        await using var gloves = new Gloves(1);
+        var vm = await ConnectLeft();
+
+        await vm.LeftGlove.PingDeviceCommand.ExecuteAsync(null);
+        // All fingers at 1, then all off; a left hand is sent pinky first.
+        await Until(() => string.Join(" ", gloves.Rx).Contains("9008181818181F 9000000000000F"));
+
+        var hand = Services.GetRequiredService<IHandSdkService>();
+        vm.LeftGlove.IsTransmitCalibrated = true;
+        Assert.True(hand.IsCalibEnabled(HandSide.Left));
+        vm.LeftGlove.IsTransmitRaw = true;
+        Assert.False(hand.IsCalibEnabled(HandSide.Left));
+    }
+
+    [AvaloniaFact]
+    public async Task NaNData_EndsInTheErrorState_WithAnAlertCard()
+    {
+        await using var gloves = new Gloves(1);
+        var main = Services.GetRequiredService<MainViewModel>();
+        var vm = await ConnectLeft();
+        var alerts = main.DeviceAlerts.Count;
+
+        gloves[0].Mode = GloveMode.NaN;
+        await Until(() => vm.LeftGlove.DeviceCommStatus == GloveDeviceCommStatus.Error, 8000);
+        Assert.True(main.DeviceAlerts.Count > alerts);
+        // The health monitor asked for a MUX restart, then a restart, before the fault was confirmed.
+        Assert.Contains("923F", gloves.Rx);
+        Assert.Contains("9A2F", gloves.Rx);
+        Assert.False(Services.GetRequiredService<ISerialPortManager>().IsOpen(gloves[0].PtyPath));
+    }
+
+    [AvaloniaFact]
+    public async Task ShortNaNBurst_ReturnsToConnected()
+    {
+        await using var gloves = new Gloves(1);
+        var vm = await ConnectLeft();
+        var seen = new List<GloveDeviceCommStatus>();
+        vm.LeftGlove.GloveDevice!.DeviceCommStatusChanged += seen.Add;
+
+        gloves[0].Blip();
+        await Until(() => seen.Contains(GloveDeviceCommStatus.Connecting) && vm.LeftGlove.DeviceCommStatus == GloveDeviceCommStatus.Connected);
+        Assert.True(vm.LeftGlove.PingDeviceCommand.CanExecute(null));
+    }
+
+    [AvaloniaFact]
+    public async Task Unplugging_FreesTheCard_AndClosesThePort()
+    {
+        await using var gloves = new Gloves(1);
+        var vm = await ConnectLeft();
+
+        gloves[0].Dispose();
+        await Until(() => vm.IsLeftGloveMissing && vm.LeftGlove.GloveDevice == null);
+        Assert.False(Services.GetRequiredService<ISerialPortManager>().IsOpen(gloves[0].PtyPath));
+    }
+
+    [AvaloniaFact]
+    public void Parser_CutsFramesFromSplitAndCorruptStreams()
+    {
+        var sp = Services;
+        var store = new GloveDeviceStore(sp.GetRequiredService<IAppSettingsService>());
+        store.RecognizedDevices = [new GloveDevice("p", DeviceKind.AxisGlove, sp.GetRequiredService<ILogManager>(),
+            sp.GetRequiredService<ISerialPortManager>(), sp.GetRequiredService<IGloveDeviceActionService>())];
+        var parser = new SerialMessageParser(store);
+        var got = new List<ParsedMessage>();
+        parser.MessageParsed += got.Add;
+
+        byte[] ff44 = [0xFF, 0x44, .. new byte[48], 77, 0xFE];
+        byte[] badFf45 = [0xFF, 0x45, .. new byte[40], 0x00];
+        byte[] ff45 = [0xFF, 0x45, .. new byte[40], 0xFE];
+        parser.AppendData("p", [0x12, 0xFF, 0x99, .. ff44[..10]]);
+        parser.AppendData("p", [.. ff44[10..], .. badFf45, .. ff45]);
+
+        Assert.Equal([FrameKind.AxisFF44, FrameKind.AxisFF45], got.Select(m => m.FrameKind));
+        Assert.Equal(77, got[0].Battery);
+        Assert.All(got, m => Assert.Equal("p", m.PortName));
+    }
+
+    [AvaloniaFact]
+    public void HealthMonitor_EscalatesOncePerEpisode()
+    {
+        var monitor = new DeviceHealthMonitor(Services.GetRequiredService<ILogManager>());
+        var events = new List<string>();
+        monitor.GloveDeviceErrorFound += (p, n) => events.Add($"error {n}");
+        monitor.MuxRestartRequested += p => events.Add("mux");
+        monitor.RestartRequested += p => events.Add("restart");
+
+        for (int i = 0; i < 24; i++) monitor.ReportError("p");
+        Assert.Empty(events);
+        monitor.Reset("p");
+        for (int i = 0; i < 250; i++) monitor.ReportError("p");
+        Assert.Equal(["error 25", "mux", "restart"], events);
+    }
+}

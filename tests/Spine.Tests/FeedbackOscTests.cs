@@ -1,0 +1,120 @@
+using System.Buffers.Binary;
+using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using Spine.Common.Enums;
+using Spine.MVVM.View;
+using Spine.MVVM.ViewModel;
+using Spine.Service.Communication.Osc;
+using Spine.Service.Communication.Serial;
+using Spine.Store;
+using Stubs.Glove;
+using Xunit;
+
+namespace Spine.Tests;
+
+/// <summary>
+/// The feedback panel (J17) and the OSC output (J18) as the program joins them, with the glove
+/// stand-in on a pseudo-terminal as the left hand.
+/// </summary>
+public class FeedbackOscTests : IAsyncDisposable
+{
+    private static IServiceProvider Services => ((App)Application.Current!).Services!;
+
+    private readonly GlovePty _glove = new();
+    private readonly ConcurrentQueue<string> _rx = new();
+
+    public FeedbackOscTests()
+    {
+        _glove.Received += b => _rx.Enqueue(Convert.ToHexString(b));
+        Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, _glove.PtyPath + "=AxisGlove");
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        _glove.Dispose();
+        Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, null);
+        await Until(() => Services.GetRequiredService<GloveDeviceStore>().RecognizedDevices.Count == 0);
+    }
+
+    private static async Task Until(Func<bool> done, int ms = 5000)
+    {
+        for (int i = 0; i < ms / 20 && !done(); i++) await Task.Delay(20);
+        Assert.True(done());
+    }
+
+    private static async Task<DeviceViewModel> ConnectLeft()
+    {
+        var vm = Services.GetRequiredService<DeviceViewModel>();
+        await Until(() => vm.IsLeftGloveConnected);
+        vm.LeftGlove.ToggleConnectionCommand.Execute(null);
+        await Until(() => vm.LeftGlove.DeviceCommStatus == GloveDeviceCommStatus.Connected);
+        return vm;
+    }
+
+    [AvaloniaFact]
+    public async Task StrongThumbPlay_SendsItsHapticBytes_AndEscStopsAllFingers()
+    {
+        var vm = await ConnectLeft();
+        var window = new Window { Content = new DeviceView { DataContext = vm } };
+        window.Show();
+
+        vm.LeftGlove.FeedbackDeviceCommand.Execute(null);
+        Assert.True(vm.IsFeedbackVisible);
+        Dispatcher.UIThread.RunJobs();
+        var panel = window.GetVisualDescendants().OfType<GloveDeviceFeedbackControl>().Single();
+        panel.GetVisualDescendants().OfType<ComboBox>().First().SelectedIndex = 3;
+        panel.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("FeedbackPlay")).Command!.Execute(null);
+
+        // Left hand: pinky first, so the thumb's 3 sits in the last byte.
+        await Until(() => _rx.Contains("9000000000023F"));
+        window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
+
+        await Until(() => _rx.SkipWhile(p => p != "9000000000023F").Contains("9000000000000F"));
+        Assert.True(vm.IsDeviceListVisible);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task StreamingGlove_SendsOscWristMessages_ThatFollowItsData()
+    {
+        using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var osc = Services.GetRequiredService<IOscManager>();
+        osc.Shutdown();
+        Environment.SetEnvironmentVariable("SPINE_OSC_TARGET", $"127.0.0.1:{((IPEndPoint)listener.Client.LocalEndPoint!).Port}");
+        osc.Initialize();
+
+        await ConnectLeft();
+        var first = await ReceiveWrist(listener);
+        await Task.Delay(300);
+        var later = await ReceiveWrist(listener);
+
+        // The stand-in bends its back sensor about x: w, x, 0, 0 of unit length, changing in time.
+        Assert.Equal(1, first[0] * first[0] + first[1] * first[1], 2);
+        Assert.Equal([0f, 0f], first[2..]);
+        Assert.NotEqual(first[1], later[1]);
+    }
+
+    private static async Task<float[]> ReceiveWrist(UdpClient listener)
+    {
+        using var cts = new CancellationTokenSource(5000);
+        while (true)
+        {
+            var packet = (await listener.ReceiveAsync(cts.Token)).Buffer;
+            if (!Encoding.ASCII.GetString(packet).StartsWith("/spine/left/wrist\0")) continue;
+            // "/spine/left/wrist" pads to 20 bytes, ",ffff" to 8, then four big-endian floats.
+            Assert.Equal(",ffff\0\0\0", Encoding.ASCII.GetString(packet, 20, 8));
+            Assert.Equal(44, packet.Length);
+            return [.. Enumerable.Range(0, 4).Select(i => BinaryPrimitives.ReadSingleBigEndian(packet.AsSpan(28 + i * 4)))];
+        }
+    }
+}
