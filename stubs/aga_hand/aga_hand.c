@@ -43,8 +43,7 @@ static const float OFFSET[NLINK][3] = {
     {0, 0, 0}, {-.020f, .015f, -.010f}, {-.010f, .010f, 0}, {-.010f, .035f, 0}, {0, .032f, 0},
     {-.022f, .085f, 0}, {0, .040f, 0}, {0, .024f, 0}, {-.002f, .088f, 0}, {0, .045f, 0}, {0, .027f, 0},
     {.017f, .082f, 0}, {0, .041f, 0}, {0, .025f, 0}, {.025f, .030f, 0}, {.008f, .045f, 0}, {0, .032f, 0}, {0, .020f, 0}};
-/* Per finger (THUMB..PINKY): a fixed base link (or -1) and the three links the sensors drive. */
-static const int FIXED[5] = {1, -1, -1, -1, 14};
+/* Per finger (THUMB..PINKY): the three links the sensors drive (thumb_cmc0 and pinky_cmc stay fixed). */
 static const int CHAIN[5][3] = {{2, 3, 4}, {5, 6, 7}, {8, 9, 10}, {11, 12, 13}, {15, 16, 17}};
 static const char *STEP_KEY[NSTEP] = {0, "flat", "fist", "pinch_index", "pinch_middle", "pinch_ring", "pinch_pinky", 0};
 #define BACK 5

@@ -2,6 +2,7 @@ using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Avalonia;
 using Avalonia.Controls;
@@ -14,7 +15,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Spine.Common.Enums;
 using Spine.MVVM.View;
 using Spine.MVVM.ViewModel;
-using Spine.Service.Communication.Osc;
 using Spine.Service.Communication.Serial;
 using Spine.Store;
 using Stubs.Glove;
@@ -29,6 +29,14 @@ namespace Spine.Tests;
 public class FeedbackOscTests : IAsyncDisposable
 {
     private static IServiceProvider Services => ((App)Application.Current!).Services!;
+
+    // The program's own start (App) points its OSC output here.
+    private static readonly UdpClient Listener = new(new IPEndPoint(IPAddress.Loopback, 0));
+    private static IPEndPoint? Any;
+
+    [ModuleInitializer]
+    internal static void PointOscHere() => Environment.SetEnvironmentVariable("SPINE_OSC_TARGET",
+        $"127.0.0.1:{((IPEndPoint)Listener.Client.LocalEndPoint!).Port}");
 
     private readonly GlovePty _glove = new();
     private readonly ConcurrentQueue<string> _rx = new();
@@ -87,16 +95,12 @@ public class FeedbackOscTests : IAsyncDisposable
     [AvaloniaFact]
     public async Task StreamingGlove_SendsOscWristMessages_ThatFollowItsData()
     {
-        using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var osc = Services.GetRequiredService<IOscManager>();
-        osc.Shutdown();
-        Environment.SetEnvironmentVariable("SPINE_OSC_TARGET", $"127.0.0.1:{((IPEndPoint)listener.Client.LocalEndPoint!).Port}");
-        osc.Initialize();
-
+        // Datagrams of earlier tests' gloves are dropped first.
+        while (Listener.Available > 0) Listener.Receive(ref Any);
         await ConnectLeft();
-        var first = await ReceiveWrist(listener);
+        var first = await ReceiveWrist(Listener);
         await Task.Delay(300);
-        var later = await ReceiveWrist(listener);
+        var later = await ReceiveWrist(Listener);
 
         // The stand-in bends its back sensor about x: w, x, 0, 0 of unit length, changing in time.
         Assert.Equal(1, first[0] * first[0] + first[1] * first[1], 2);

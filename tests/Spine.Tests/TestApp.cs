@@ -20,6 +20,7 @@ public static class TestApp
     internal static void IsolateUserData()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", DataHome);
     }
 
     public static AppBuilder BuildAvaloniaApp() =>
