@@ -95,8 +95,6 @@ public class FeedbackOscTests : IAsyncDisposable
     [AvaloniaFact]
     public async Task StreamingGlove_SendsOscWristMessages_ThatFollowItsData()
     {
-        // Datagrams of earlier tests' gloves are dropped first.
-        while (Listener.Available > 0) Listener.Receive(ref Any);
         await ConnectLeft();
         var first = await ReceiveWrist(Listener);
         await Task.Delay(300);
@@ -110,6 +108,8 @@ public class FeedbackOscTests : IAsyncDisposable
 
     private static async Task<float[]> ReceiveWrist(UdpClient listener)
     {
+        // Only datagrams sent from now on count.
+        while (listener.Available > 0) listener.Receive(ref Any);
         using var cts = new CancellationTokenSource(5000);
         while (true)
         {

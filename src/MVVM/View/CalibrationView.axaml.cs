@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Labs.Gif;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;

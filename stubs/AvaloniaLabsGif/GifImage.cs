@@ -3,7 +3,10 @@ using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 
-namespace Spine.MVVM.View;
+namespace Avalonia.Labs.Gif;
+
+// Stand-in for Avalonia.Labs.Gif's GifImage (the package is not served here): only the members
+// the calibration view uses.
 
 /// <summary>
 /// Shows a calibration demo GIF from an asset URI. Stands in for the animated GIF control of
