@@ -4,8 +4,10 @@
 // bending about x). The battery byte drains from 100 % with the time it has streamed and the
 // vibration it was asked for. Every byte block the program writes is printed as "RX <hex>".
 // stdin commands: ok (clean data), nan (all channels NaN), dead (index channel all zero),
-// blip (NaN for 0.2 s, then clean), quit.
-// Run: dotnet run --project stubs/Glove   then start the program with the printed
+// blip (NaN for 0.2 s, then clean), quit; held poses for the calibration steps, back level:
+// flat (no bend), fist (fingers 1.4 rad), pinch1..pinch4 (thumb 0.5 rad, finger N 0.7 rad),
+// wave (back to the slow bending). A left glove (the first card) sends its fingers pinky first.
+// Run: dotnet run --project stubs/Glove [right]   then start the program with the printed
 //      SPINE_EXTRA_PORTS=/dev/pts/N=AxisGlove (a second glove: a second stand-in, entries joined by ';').
 using System.Runtime.InteropServices;
 
@@ -39,6 +41,9 @@ public sealed class GlovePty : IDisposable
 
     public string PtyPath { get; }
     public GloveMode Mode { get; set; } = GloveMode.Ok;
+    public bool Left { get; init; } = true;
+    /// <summary>Held bend about x in radians per sensor (THUMB..PINKY, BACK, THUMB..PINKY distal); null = the slow sine.</summary>
+    public float[]? Pose { get; set; }
     public event Action<byte[]>? Received;
 
     /// <summary>100 % at start, one percent less per 20 s of streaming and per 50 vibration commands.</summary>
@@ -65,6 +70,17 @@ public sealed class GlovePty : IDisposable
 
     public void Blip() => _blipUntilUtc = DateTime.UtcNow.AddMilliseconds(200);
 
+    /// <summary>The pose a stdin command holds (flat, fist, pinch1..pinch4), else null.</summary>
+    public static float[]? HeldPose(string command) => command switch
+    {
+        "flat" => new float[11],
+        "fist" => Bend(f => f > 0 ? 1.4f : 0),
+        "pinch1" or "pinch2" or "pinch3" or "pinch4" => Bend(f => f == 0 ? 0.5f : f == command[5] - '0' ? 0.7f : 0),
+        _ => null,
+    };
+
+    private static float[] Bend(Func<int, float> finger) => [.. Enumerable.Range(0, 11).Select(i => i == 5 ? 0 : finger(i % 6))];
+
     private void StreamLoop()
     {
         while (!_cts.IsCancellationRequested)
@@ -82,7 +98,7 @@ public sealed class GlovePty : IDisposable
         var frame = new List<byte> { 0xFF, type };
         for (int ch = 0; ch < channels; ch++)
         {
-            var angle = 0.5 * Math.Sin(t + ch) + 0.5;
+            var angle = Pose?[(type == 0x45 ? 6 : 0) + (Left && ch < 5 ? 4 - ch : ch)] ?? 0.5 * Math.Sin(t + ch) + 0.5;
             float[] q = nan ? [float.NaN, float.NaN, float.NaN, float.NaN]
                 : Mode == GloveMode.Dead && type == 0x44 && ch == 1 ? [0, 0, 0, 0]
                 : [(float)Math.Cos(angle / 2), (float)Math.Sin(angle / 2), 0, 0];
@@ -120,12 +136,14 @@ public sealed class GlovePty : IDisposable
         close(_master);
     }
 
-    public static void Main()
+    public static void Main(string[] args)
     {
-        using var glove = new GlovePty();
+        using var glove = new GlovePty { Left = !args.Contains("right") };
         glove.Received += bytes => Console.WriteLine("RX " + Convert.ToHexString(bytes));
         Console.WriteLine($"Glove stand-in on {glove.PtyPath}");
         Console.WriteLine($"SPINE_EXTRA_PORTS={glove.PtyPath}=AxisGlove");
+        const string usage = "commands: ok, nan, dead, blip, flat, fist, pinch1..pinch4, wave, quit";
+        Console.WriteLine($"{(glove.Left ? "left" : "right")} glove; {usage}");
         while (Console.ReadLine()?.Trim().ToLowerInvariant() is { } line && line != "quit")
         {
             switch (line)
@@ -134,7 +152,9 @@ public sealed class GlovePty : IDisposable
                 case "nan": glove.Mode = GloveMode.NaN; break;
                 case "dead": glove.Mode = GloveMode.Dead; break;
                 case "blip": glove.Blip(); break;
-                default: Console.WriteLine("commands: ok, nan, dead, blip, quit"); break;
+                case "wave": glove.Pose = null; break;
+                case var pose when HeldPose(pose) is { } held: glove.Pose = held; break;
+                default: Console.WriteLine(usage); break;
             }
             Console.WriteLine($"mode {glove.Mode}, battery {glove.Battery}%");
         }

@@ -1,9 +1,11 @@
 using System.Numerics;
 using System.Runtime.CompilerServices;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Labs.Gif;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
@@ -18,6 +20,7 @@ using Spine.Service.Device;
 using Spine.Service.Diagnostics;
 using Spine.Service.HandSDK;
 using Spine.Store;
+using Stubs.Glove;
 using Xunit;
 
 namespace Spine.Tests;
@@ -154,6 +157,46 @@ public class CalibrationTests
         await Until(() => hand.GetCalibJson(HandSide.Left) == saved);
         // Calibrated, the flat pose is the rest pose: every link rotation is identity.
         Assert.All(hand.ProcessAxis(Flat, HandSide.Left).Chunk(4), q => Assert.True(q[0] > 0.9999f));
+    }
+
+    /// <summary>Live: the glove stand-in's held poses, through the running app's serial stack, pass every step.</summary>
+    [AvaloniaFact]
+    public async Task LiveGlove_HeldPoses_PassEveryStep_ThenSaves()
+    {
+        var sp = ((App)Application.Current!).Services!;
+        var glove = new GlovePty();
+        Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, glove.PtyPath + "=AxisGlove");
+        try
+        {
+            var devices = sp.GetRequiredService<DeviceViewModel>();
+            await Until(() => devices.IsLeftGloveConnected);
+            devices.LeftGlove.ToggleConnectionCommand.Execute(null);
+            await Until(() => devices.LeftGlove.DeviceCommStatus == GloveDeviceCommStatus.Connected);
+
+            var vm = sp.GetRequiredService<CalibrationViewModel>();
+            var path = sp.GetRequiredService<ICalibrationJsonService>().GetCalibPath(HandSide.Left);
+            File.Delete(path);
+            vm.Start(HandSide.Left);
+            foreach (var pose in new[] { "flat", "fist", "pinch1", "pinch2", "pinch3", "pinch4" })
+            {
+                await vm.NextCommand.ExecuteAsync(null);
+                glove.Pose = GlovePty.HeldPose(pose);
+                await Task.Delay(200); // frames of the last pose still on their way
+                vm.StartCaptureCommand.Execute(null);
+                await Until(() => vm.UiPhase is CalibUiPhase.StepDone or CalibUiPhase.Failed or CalibUiPhase.SessionDone);
+                Assert.True(vm.UiPhase != CalibUiPhase.Failed, $"{pose}: {vm.Reason}");
+            }
+            Assert.True(vm.IsDone);
+            await vm.NextCommand.ExecuteAsync(null); // Save and close
+            Assert.Contains("\"pinch_pinky\"", File.ReadAllText(path));
+            vm.Stop();
+        }
+        finally
+        {
+            glove.Dispose();
+            Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, null);
+            await Until(() => sp.GetRequiredService<GloveDeviceStore>().RecognizedDevices.Count == 0);
+        }
     }
 
     [AvaloniaFact]
