@@ -1,5 +1,4 @@
 using System.Numerics;
-using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -31,10 +30,6 @@ namespace Spine.Tests;
 /// </summary>
 public class CalibrationTests
 {
-    // Calibration files go under the test run's folder, not the user's.
-    [ModuleInitializer]
-    internal static void IsolateConfig() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", TestApp.DataHome);
-
     /// <summary>Axis sensor frame (THUMB..PINKY, BACK, THUMB..PINKY distal): each finger bent about X by
     /// (proximal, distal) degrees on top of a per-sensor mounting offset; the back stays level.</summary>
     private static float[] Pose(params (float Prox, float Dist)[] fingers)
