@@ -43,13 +43,13 @@ public class OfflineLeaseVerifierTests
         Assert.Equal(expectedKey, result.FailReasonKey);
     }
 
-    private static StoredLeaseFile SignedLease(DateTime leaseExp)
+    internal static StoredLeaseFile SignedLease(DateTime leaseExp, string hwid = Hwid)
     {
         using var rsa = RSA.Create(2048);
         var pem = rsa.ExportSubjectPublicKeyInfoPem();
         var json = JsonSerializer.Serialize(new Dictionary<string, object>
         {
-            ["user_id"] = 1, ["email"] = "demo@example.com", ["hwid"] = Hwid,
+            ["user_id"] = 1, ["email"] = "demo@example.com", ["hwid"] = hwid,
             ["issued_at"] = DateTime.UtcNow.AddDays(-1).ToString("O"),
             ["lease_exp"] = leaseExp.ToString("O"),
             ["license_exp"] = DateTime.UtcNow.AddDays(30).ToString("O"),
