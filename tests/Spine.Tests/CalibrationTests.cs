@@ -1,5 +1,4 @@
 using System.Numerics;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -21,6 +20,7 @@ using Spine.Service.HandSDK;
 using Spine.Store;
 using Stubs.Glove;
 using Xunit;
+using static Spine.Tests.TestSupport;
 
 namespace Spine.Tests;
 
@@ -63,12 +63,6 @@ public class CalibrationTests
             sp.GetRequiredService<ISerialPortManager>(), sp.GetRequiredService<IGloveDeviceActionService>());
         sp.GetRequiredService<GloveDeviceStore>().RecognizedDevices = [glove];
         return sp;
-    }
-
-    private static async Task Until(Func<bool> done)
-    {
-        for (int i = 0; i < 150 && !done(); i++) await Task.Delay(20);
-        Assert.True(done());
     }
 
     /// <summary>Space, then the glove's frames; progress is shown halfway.</summary>
@@ -158,40 +152,27 @@ public class CalibrationTests
     [AvaloniaFact]
     public async Task LiveGlove_HeldPoses_PassEveryStep_ThenSaves()
     {
-        var sp = ((App)Application.Current!).Services!;
-        var glove = new GlovePty();
-        Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, glove.PtyPath + "=AxisGlove");
-        try
-        {
-            var devices = sp.GetRequiredService<DeviceViewModel>();
-            await Until(() => devices.IsLeftGloveConnected);
-            devices.LeftGlove.ToggleConnectionCommand.Execute(null);
-            await Until(() => devices.LeftGlove.DeviceCommStatus == GloveDeviceCommStatus.Connected);
+        var sp = Services;
+        await using var gloves = new Gloves(1);
+        await ConnectLeft();
 
-            var vm = sp.GetRequiredService<CalibrationViewModel>();
-            var path = sp.GetRequiredService<ICalibrationJsonService>().GetCalibPath(HandSide.Left);
-            File.Delete(path);
-            vm.Start(HandSide.Left);
-            foreach (var pose in new[] { "flat", "fist", "pinch1", "pinch2", "pinch3", "pinch4" })
-            {
-                await vm.NextCommand.ExecuteAsync(null);
-                glove.Pose = GlovePty.HeldPose(pose);
-                await Task.Delay(200); // frames of the last pose still on their way
-                vm.StartCaptureCommand.Execute(null);
-                await Until(() => vm.UiPhase is CalibUiPhase.StepDone or CalibUiPhase.Failed or CalibUiPhase.SessionDone);
-                Assert.True(vm.UiPhase != CalibUiPhase.Failed, $"{pose}: {vm.Reason}");
-            }
-            Assert.True(vm.IsDone);
-            await vm.NextCommand.ExecuteAsync(null); // Save and close
-            Assert.Contains("\"pinch_pinky\"", File.ReadAllText(path));
-            vm.Stop();
-        }
-        finally
+        var vm = sp.GetRequiredService<CalibrationViewModel>();
+        var path = sp.GetRequiredService<ICalibrationJsonService>().GetCalibPath(HandSide.Left);
+        File.Delete(path);
+        vm.Start(HandSide.Left);
+        foreach (var pose in new[] { "flat", "fist", "pinch1", "pinch2", "pinch3", "pinch4" })
         {
-            glove.Dispose();
-            Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, null);
-            await Until(() => sp.GetRequiredService<GloveDeviceStore>().RecognizedDevices.Count == 0);
+            await vm.NextCommand.ExecuteAsync(null);
+            gloves[0].Pose = GlovePty.HeldPose(pose);
+            await Task.Delay(200); // frames of the last pose still on their way
+            vm.StartCaptureCommand.Execute(null);
+            await Until(() => vm.UiPhase is CalibUiPhase.StepDone or CalibUiPhase.Failed or CalibUiPhase.SessionDone);
+            Assert.True(vm.UiPhase != CalibUiPhase.Failed, $"{pose}: {vm.Reason}");
         }
+        Assert.True(vm.IsDone);
+        await vm.NextCommand.ExecuteAsync(null); // Save and close
+        Assert.Contains("\"pinch_pinky\"", File.ReadAllText(path));
+        vm.Stop();
     }
 
     [AvaloniaFact]

@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
@@ -17,6 +15,7 @@ using Spine.Service.HandSDK;
 using Spine.Store;
 using Stubs.Glove;
 using Xunit;
+using static Spine.Tests.TestSupport;
 
 namespace Spine.Tests;
 
@@ -26,47 +25,6 @@ namespace Spine.Tests;
 /// </summary>
 public class DeviceTests
 {
-    private static IServiceProvider Services => ((App)Application.Current!).Services!;
-
-    private static async Task Until(Func<bool> done, int ms = 5000)
-    {
-        for (int i = 0; i < ms / 20 && !done(); i++) await Task.Delay(20);
-        Assert.True(done());
-    }
-
-    /// <summary>Stand-ins plugged in for one test; unplugged, and gone from the store, at its end.</summary>
-    private sealed class Gloves : IAsyncDisposable
-    {
-        private readonly GlovePty[] _ptys;
-        public readonly ConcurrentQueue<string> Rx = new();
-
-        public Gloves(int count)
-        {
-            _ptys = Enumerable.Range(0, count).Select(_ => new GlovePty()).ToArray();
-            foreach (var pty in _ptys) pty.Received += b => Rx.Enqueue(Convert.ToHexString(b));
-            Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable,
-                string.Join(';', _ptys.Select(p => p.PtyPath + "=AxisGlove")));
-        }
-
-        public GlovePty this[int i] => _ptys[i];
-
-        public async ValueTask DisposeAsync()
-        {
-            foreach (var pty in _ptys) pty.Dispose();
-            Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, null);
-            await Until(() => Services.GetRequiredService<GloveDeviceStore>().RecognizedDevices.Count == 0);
-        }
-    }
-
-    private static async Task<DeviceViewModel> ConnectLeft()
-    {
-        var vm = Services.GetRequiredService<DeviceViewModel>();
-        await Until(() => vm.IsLeftGloveConnected);
-        vm.LeftGlove.ToggleConnectionCommand.Execute(null);
-        await Until(() => vm.LeftGlove.DeviceCommStatus == GloveDeviceCommStatus.Connected);
-        return vm;
-    }
-
     [AvaloniaFact]
     public async Task PluggedGlove_ShowsOnTheLeftCard_AndConnectsWithItsBattery()
     {
@@ -142,8 +100,14 @@ public class DeviceTests
         var seen = new List<GloveDeviceCommStatus>();
         vm.LeftGlove.GloveDevice!.DeviceCommStatusChanged += seen.Add;
 
-        gloves[0].Blip();
-        await Until(() => seen.Contains(GloveDeviceCommStatus.Connecting) && vm.LeftGlove.DeviceCommStatus == GloveDeviceCommStatus.Connected);
+        // NaN until the card is told Connecting, then clean data: the callback reports the status
+        // current when it runs on the UI thread, so a burst of fixed length can pass unseen.
+        gloves[0].Mode = GloveMode.NaN;
+        await Until(() => seen.Contains(GloveDeviceCommStatus.Connecting));
+        gloves[0].Mode = GloveMode.Ok;
+        // The card's commands follow the status it was told, not the device's field.
+        await Until(() => seen[^1] == GloveDeviceCommStatus.Connected);
+        Assert.Equal(GloveDeviceCommStatus.Connected, vm.LeftGlove.DeviceCommStatus);
         Assert.True(vm.LeftGlove.PingDeviceCommand.CanExecute(null));
     }
 

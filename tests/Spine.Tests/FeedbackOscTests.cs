@@ -1,24 +1,18 @@
 using System.Buffers.Binary;
-using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using Microsoft.Extensions.DependencyInjection;
-using Spine.Common.Enums;
 using Spine.MVVM.View;
 using Spine.MVVM.ViewModel;
-using Spine.Service.Communication.Serial;
-using Spine.Store;
-using Stubs.Glove;
 using Xunit;
+using static Spine.Tests.TestSupport;
 
 namespace Spine.Tests;
 
@@ -26,10 +20,8 @@ namespace Spine.Tests;
 /// The feedback panel (J17) and the OSC output (J18) as the program joins them, with the glove
 /// stand-in on a pseudo-terminal as the left hand.
 /// </summary>
-public class FeedbackOscTests : IAsyncDisposable
+public class FeedbackOscTests
 {
-    private static IServiceProvider Services => ((App)Application.Current!).Services!;
-
     // The program's own start (App) points its OSC output here.
     private static readonly UdpClient Listener = new(new IPEndPoint(IPAddress.Loopback, 0));
     private static IPEndPoint? Any;
@@ -38,40 +30,10 @@ public class FeedbackOscTests : IAsyncDisposable
     internal static void PointOscHere() => Environment.SetEnvironmentVariable("SPINE_OSC_TARGET",
         $"127.0.0.1:{((IPEndPoint)Listener.Client.LocalEndPoint!).Port}");
 
-    private readonly GlovePty _glove = new();
-    private readonly ConcurrentQueue<string> _rx = new();
-
-    public FeedbackOscTests()
-    {
-        _glove.Received += b => _rx.Enqueue(Convert.ToHexString(b));
-        Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, _glove.PtyPath + "=AxisGlove");
-    }
-
-    public async ValueTask DisposeAsync()
-    {
-        _glove.Dispose();
-        Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, null);
-        await Until(() => Services.GetRequiredService<GloveDeviceStore>().RecognizedDevices.Count == 0);
-    }
-
-    private static async Task Until(Func<bool> done, int ms = 5000)
-    {
-        for (int i = 0; i < ms / 20 && !done(); i++) await Task.Delay(20);
-        Assert.True(done());
-    }
-
-    private static async Task<DeviceViewModel> ConnectLeft()
-    {
-        var vm = Services.GetRequiredService<DeviceViewModel>();
-        await Until(() => vm.IsLeftGloveConnected);
-        vm.LeftGlove.ToggleConnectionCommand.Execute(null);
-        await Until(() => vm.LeftGlove.DeviceCommStatus == GloveDeviceCommStatus.Connected);
-        return vm;
-    }
-
     [AvaloniaFact]
     public async Task StrongThumbPlay_SendsItsHapticBytes_AndEscStopsAllFingers()
     {
+        await using var gloves = new Gloves(1);
         var vm = await ConnectLeft();
         var window = new Window { Content = new DeviceView { DataContext = vm } };
         window.Show();
@@ -84,10 +46,10 @@ public class FeedbackOscTests : IAsyncDisposable
         panel.GetVisualDescendants().OfType<Button>().First(b => b.Classes.Contains("FeedbackPlay")).Command!.Execute(null);
 
         // Left hand: pinky first, so the thumb's 3 sits in the last byte.
-        await Until(() => _rx.Contains("9000000000023F"));
+        await Until(() => gloves.Rx.Contains("9000000000023F"));
         window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
 
-        await Until(() => _rx.SkipWhile(p => p != "9000000000023F").Contains("9000000000000F"));
+        await Until(() => gloves.Rx.SkipWhile(p => p != "9000000000023F").Contains("9000000000000F"));
         Assert.True(vm.IsDeviceListVisible);
         window.Close();
     }
@@ -95,6 +57,7 @@ public class FeedbackOscTests : IAsyncDisposable
     [AvaloniaFact]
     public async Task StreamingGlove_SendsOscWristMessages_ThatFollowItsData()
     {
+        await using var gloves = new Gloves(1);
         await ConnectLeft();
         var first = await ReceiveWrist(Listener);
         await Task.Delay(300);

@@ -1,14 +1,11 @@
 using System.Numerics;
-using Avalonia;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
-using Spine.Common.Enums;
 using Spine.MVVM.Model.Recording;
 using Spine.MVVM.ViewModel;
-using Spine.Service.Communication.Serial;
 using Spine.Service.Recording;
-using Stubs.Glove;
 using Xunit;
+using static Spine.Tests.TestSupport;
 
 namespace Spine.Tests;
 
@@ -35,55 +32,41 @@ public class HandVisualizationTests
     public async Task Recording_a_streaming_glove_saves_one_row_per_frame_and_plays_back_step_by_step()
     {
         // A glove stand-in on the left card, connected through the Device tab's own command.
-        var sp = ((App)Application.Current!).Services!;
-        var glove = new GlovePty();
-        Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, glove.PtyPath + "=AxisGlove");
-        try
-        {
-            var devices = sp.GetRequiredService<DeviceViewModel>();
-            await MainScreenTests.Until(() => devices.IsLeftGloveConnected);
-            devices.LeftGlove.ToggleConnectionCommand.Execute(null);
-            await MainScreenTests.Until(() => devices.LeftGlove.DeviceCommStatus == GloveDeviceCommStatus.Connected);
+        var sp = Services;
+        await using var gloves = new Gloves(1);
+        await ConnectLeft();
 
-            var vm = sp.GetRequiredService<HandVisualizationViewModel>();
-            var path = Path.Combine(TestApp.DataHome, "recording.csv");
-            vm.ShowSavePicker = (_, _, _) => Task.FromResult<string?>(path);
-            vm.ShowOpenPicker = (_, _) => Task.FromResult<string?>(path);
+        var vm = sp.GetRequiredService<HandVisualizationViewModel>();
+        var path = Path.Combine(TestApp.DataHome, "recording.csv");
+        vm.ShowSavePicker = (_, _, _) => Task.FromResult<string?>(path);
+        vm.ShowOpenPicker = (_, _) => Task.FromResult<string?>(path);
 
-            vm.Tick();
-            Assert.True(vm.IsLeftConnected && vm.CanStartRecording);
-            vm.StartRecordingCommand.Execute(null);
-            for (int i = 0; i < 3; i++) { await Task.Delay(100); vm.Tick(); }
-            await vm.StopRecordingCommand.ExecuteAsync(null);
+        vm.Tick();
+        Assert.True(vm.IsLeftConnected && vm.CanStartRecording);
+        vm.StartRecordingCommand.Execute(null);
+        for (int i = 0; i < 3; i++) { await Task.Delay(100); vm.Tick(); }
+        await vm.StopRecordingCommand.ExecuteAsync(null);
 
-            var rows = File.ReadAllLines(path);
-            Assert.Equal(1 + 3, rows.Length);
-            Assert.NotEqual(rows[1].Split(',')[1..69], rows[3].Split(',')[1..69]); // the fingers moved
+        var rows = File.ReadAllLines(path);
+        Assert.Equal(1 + 3, rows.Length);
+        Assert.NotEqual(rows[1].Split(',')[1..69], rows[3].Split(',')[1..69]); // the fingers moved
 
-            await vm.LoadRecordingCommand.ExecuteAsync(null);
-            Assert.True(vm.IsPlaybackMode && !vm.IsIdleMode);
-            Assert.Equal(3, vm.PlaybackFrameCount);
-            vm.StepForwardCommand.Execute(null);
-            Assert.Equal(1, vm.PlaybackIndex);
-            Assert.Equal(0.5, vm.PlaybackProgress);
-            vm.StepForwardCommand.Execute(null);
-            vm.StepForwardCommand.Execute(null);
-            Assert.Equal(2, vm.PlaybackIndex);
-            vm.StepBackwardCommand.Execute(null);
-            Assert.Equal(1, vm.PlaybackIndex);
-            vm.Seek(0);
-            Assert.Equal(0, vm.PlaybackIndex);
+        await vm.LoadRecordingCommand.ExecuteAsync(null);
+        Assert.True(vm.IsPlaybackMode && !vm.IsIdleMode);
+        Assert.Equal(3, vm.PlaybackFrameCount);
+        vm.StepForwardCommand.Execute(null);
+        Assert.Equal(1, vm.PlaybackIndex);
+        Assert.Equal(0.5, vm.PlaybackProgress);
+        vm.StepForwardCommand.Execute(null);
+        vm.StepForwardCommand.Execute(null);
+        Assert.Equal(2, vm.PlaybackIndex);
+        vm.StepBackwardCommand.Execute(null);
+        Assert.Equal(1, vm.PlaybackIndex);
+        vm.Seek(0);
+        Assert.Equal(0, vm.PlaybackIndex);
 
-            vm.ClosePlaybackCommand.Execute(null);
-            Assert.True(vm.IsIdleMode);
-        }
-        finally
-        {
-            // Unplugged, and gone from the store, for the next test.
-            glove.Dispose();
-            Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, null);
-            await MainScreenTests.Until(() => sp.GetRequiredService<Spine.Store.GloveDeviceStore>().RecognizedDevices.Count == 0);
-        }
+        vm.ClosePlaybackCommand.Execute(null);
+        Assert.True(vm.IsIdleMode);
     }
 
     private static Vector4 ToV(Quaternion q) => new(q.X, q.Y, q.Z, q.W);

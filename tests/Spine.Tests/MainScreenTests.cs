@@ -1,14 +1,11 @@
-using Avalonia;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using Spine.Common.Enums;
 using Spine.MVVM.ViewModel;
-using Spine.Service.Communication.Serial;
 using Spine.Service.Localization;
 using Spine.Service.User;
-using Spine.Store;
-using Stubs.Glove;
 using Xunit;
+using static Spine.Tests.TestSupport;
 
 namespace Spine.Tests;
 
@@ -17,12 +14,6 @@ namespace Spine.Tests;
 /// </summary>
 public class MainScreenTests
 {
-    internal static async Task Until(Func<bool> done, int ms = 8000)
-    {
-        for (int i = 0; i < ms / 20 && !done(); i++) await Task.Delay(20);
-        Assert.True(done());
-    }
-
     [AvaloniaFact]
     public async Task SignIn_OpensHomeWithNewsAndTheLicenceReason_LogoutReturnsToLogin()
     {
@@ -52,34 +43,21 @@ public class MainScreenTests
     [AvaloniaFact]
     public async Task LicenceInvalidated_DisconnectsAndBlocksTheGlove_UntilRestored()
     {
-        var sp = ((App)Application.Current!).Services!;
-        using var glove = new GlovePty();
-        Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, glove.PtyPath + "=AxisGlove");
-        try
-        {
-            var main = sp.GetRequiredService<MainViewModel>();
-            var left = main.DeviceVm.LeftGlove;
-            await Until(() => left.GloveDevice != null);
-            left.ToggleConnectionCommand.Execute(null);
-            await Until(() => left.DeviceCommStatus == GloveDeviceCommStatus.Connected);
+        await using var gloves = new Gloves(1);
+        var main = Services.GetRequiredService<MainViewModel>();
+        var left = (await ConnectLeft()).LeftGlove;
 
-            await main.HandleLicenseInvalidatedAsync("no licence");
-            Assert.Contains(main.DeviceAlerts, a => a.Message == "no licence");
-            Assert.False(left.GloveDevice!.IsConnected);
-            left.ToggleConnectionCommand.Execute(null);
-            Assert.False(left.GloveDevice!.IsConnected);
+        await main.HandleLicenseInvalidatedAsync("no licence");
+        Assert.Contains(main.DeviceAlerts, a => a.Message == "no licence");
+        Assert.False(left.GloveDevice!.IsConnected);
+        left.ToggleConnectionCommand.Execute(null);
+        Assert.False(left.GloveDevice!.IsConnected);
 
-            await main.HandleLicenseRestoredAsync();
-            Assert.DoesNotContain(main.DeviceAlerts, a => a.Message == "no licence");
-            left.ToggleConnectionCommand.Execute(null);
-            await Until(() => left.DeviceCommStatus == GloveDeviceCommStatus.Connected);
-            await main.DisconnectAllDevicesAsync();
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, null);
-        }
-        await Until(() => sp.GetRequiredService<GloveDeviceStore>().RecognizedDevices.Count == 0);
+        await main.HandleLicenseRestoredAsync();
+        Assert.DoesNotContain(main.DeviceAlerts, a => a.Message == "no licence");
+        left.ToggleConnectionCommand.Execute(null);
+        await Until(() => left.DeviceCommStatus == GloveDeviceCommStatus.Connected);
+        await main.DisconnectAllDevicesAsync();
     }
 
     [AvaloniaFact]

@@ -1,19 +1,14 @@
-using Avalonia;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
-using Spine.Common.Enums;
 using Spine.MVVM.ViewModel;
 using Spine.Service.Communication.Http;
-using Spine.Service.Communication.Serial;
 using Spine.Service.Device;
 using Spine.Service.Localization;
 using Spine.Service.Offline;
 using Spine.Service.User;
-using Spine.Store;
 using Stubs.AccountServer;
-using Stubs.Glove;
 using Xunit;
-using static Spine.Tests.MainScreenTests;
+using static Spine.Tests.TestSupport;
 
 namespace Spine.Tests;
 
@@ -89,24 +84,20 @@ public class SessionTests
     public async Task InternetLost_ReleasesGloves_BackResumes_OfflineLeaseSessionMustSignInAgain()
     {
         // The app's own services: its connectivity service, serial stack and port watcher run.
-        var sp = ((App)Application.Current!).Services!;
+        var sp = Services;
         var root = sp.GetRequiredService<RootViewModel>();
         var connectivity = sp.GetRequiredService<IConnectivityService>();
         var heartbeat = sp.GetRequiredService<IHeartbeatService>();
         var user = sp.GetRequiredService<IUserService>();
         var leases = sp.GetRequiredService<IOfflineLeaseStoreService>();
-        var glove = new GlovePty();
-        Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, glove.PtyPath + "=AxisGlove");
+        await using var gloves = new Gloves(1);
         try
         {
             var main = await SignIn(root);
             // The licence stand-in refuses; a restored licence lets the glove connect.
             await Until(() => sp.GetRequiredService<IGloveDeviceStateService>().IsConnectBlocked);
             await main.HandleLicenseRestoredAsync();
-            var left = main.DeviceVm.LeftGlove;
-            await Until(() => left.GloveDevice != null);
-            left.ToggleConnectionCommand.Execute(null);
-            await Until(() => left.DeviceCommStatus == GloveDeviceCommStatus.Connected);
+            var left = (await ConnectLeft()).LeftGlove;
 
             AccountStandIn.Stop();
             await connectivity.CheckNowAsync();
@@ -140,9 +131,6 @@ public class SessionTests
             AccountStandIn.Start();
             await leases.DeleteAsync();
             await sp.GetRequiredService<IProtectedTimeStateService>().DeleteAsync();
-            glove.Dispose();
-            Environment.SetEnvironmentVariable(DesktopSerialPortEnumerator.ExtraPortsVariable, null);
         }
-        await Until(() => sp.GetRequiredService<GloveDeviceStore>().RecognizedDevices.Count == 0);
     }
 }

@@ -1,4 +1,3 @@
-using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.VisualTree;
@@ -9,7 +8,7 @@ using Spine.MVVM.ViewModel;
 using Spine.Service;
 using Spine.Service.Diagnostics;
 using Xunit;
-using static Spine.Tests.MainScreenTests;
+using static Spine.Tests.TestSupport;
 
 namespace Spine.Tests;
 
@@ -27,7 +26,7 @@ public class SettingsTests
     public async Task English_ReTranslatesTheOpenScreens_AndIsSaved()
     {
         // The app's own services: the views' Loc bindings read them.
-        var main = ((App)Application.Current!).Services!.GetRequiredService<MainViewModel>();
+        var main = Services.GetRequiredService<MainViewModel>();
         var window = new Window { Content = new MainView { DataContext = main } };
         window.Show();
         var settings = main.SettingVm;

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Spine.MVVM.View;
 using Spine.MVVM.ViewModel;
 using Xunit;
+using static Spine.Tests.TestSupport;
 
 namespace Spine.Tests;
 
@@ -27,7 +28,7 @@ public class StartTests
         window.DataContext = services.GetRequiredService<RootViewModel>();
         var root = (RootViewModel)window.DataContext;
 
-        await MainScreenTests.Until(() => root.CurrentViewModel is LoginViewModel);
+        await Until(() => root.CurrentViewModel is LoginViewModel);
         Assert.Equal(480, window.Width);
         Assert.Equal(640, window.Height);
         Assert.NotNull(window.GetVisualDescendants().OfType<LoginView>().FirstOrDefault());
@@ -73,13 +74,13 @@ public class StartTests
     {
         using var services = App.BuildServices();
         var root = services.GetRequiredService<RootViewModel>();
-        await MainScreenTests.Until(() => root.CurrentViewModel is LoginViewModel);
+        await Until(() => root.CurrentViewModel is LoginViewModel);
 
         root.ShowRegister();
         var register = Assert.IsType<RegisterViewModel>(root.CurrentViewModel);
         Assert.True(root.IsLoginOrRegister);
 
         register.BackHomeCommand.Execute(null);
-        await MainScreenTests.Until(() => root.CurrentViewModel is LoginViewModel);
+        await Until(() => root.CurrentViewModel is LoginViewModel);
     }
 }

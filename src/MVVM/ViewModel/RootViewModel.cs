@@ -155,9 +155,11 @@ public partial class RootViewModel : ViewModelBase
         StopBackgroundRefreshLoop();
 
         // Unsubscribe the previous login view model before resolving a new one, so a stale
-        // instance cannot trigger a second login success.
+        // instance cannot trigger a second login success, nor start an offline-lease restore of
+        // its own (racing this one's on the protected time state) when the connection drops.
         if (_currentLoginViewModel != null)
             _currentLoginViewModel.OnLoginSuccess -= HandleLoginSuccess;
+        _currentLoginViewModel?.Dispose();
 
         // The cast and null-forgiving operator assume LoginViewModel is registered; if not, this
         // throws.
