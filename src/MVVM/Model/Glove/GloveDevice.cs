@@ -6,12 +6,13 @@ using Spine.Service.Communication.Serial;
 using Spine.Transport.Interface;
 using System.ComponentModel;
 using Avalonia.Threading;
+using System.IO.Ports;
 using System.Runtime.CompilerServices;
 
 namespace Spine.MVVM.Model.Glove;
 
 /// <summary>
-/// 장갑 장치 | Glove device (one per detected serial port)
+/// Atlas 장갑 장치 | Atlas glove device
 /// </summary>
 public class GloveDevice : INotifyPropertyChanged, IDisposable
 {
@@ -372,7 +373,7 @@ public class GloveDevice : INotifyPropertyChanged, IDisposable
     // 장치 통신 상태가 바뀌면 ViewModel에게 Action으로 알림 | Notify ViewModel via Action when DeviceCommStatus changes
     public Action<GloveDeviceCommStatus>? DeviceCommStatusChanged { get; set; }
 
-    // 장치 속성이 바뀌면 ViewModel에게 Action으로 알림 | Notify ViewModel via Action when GloveDevice properties change
+    // Atlas 장치 속성이 바뀌면 ViewModel에게 Action으로 알림 | Notify ViewModel via Action when AtlasDevice properties change
     public Action? GloveDevicePropChanged { get; set; }
 
     /// <summary>
