@@ -1,3 +1,4 @@
+using System.Net;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using Spine.Common.Enums;
@@ -34,10 +35,15 @@ public class MainScreenTests
         Assert.Equal(loc.Format("LicenseMonitor_Invalid_NoPlatformLicense", "LINUX"), main.DeviceAlerts.Single().Message);
         Assert.True(services.GetRequiredService<Spine.Service.Device.IGloveDeviceStateService>().IsConnectBlocked);
 
+        var token = services.GetRequiredService<IUserService>().AccessToken;
         main.LogoutCommand.Execute(null);
         await Until(() => root.CurrentViewModel is LoginViewModel && main.DeviceAlerts.Count == 0);
         Assert.False(services.GetRequiredService<IUserService>().IsLoggedIn);
         Assert.False(services.GetRequiredService<Spine.Service.Device.IGloveDeviceStateService>().IsConnectBlocked);
+        // The server was told: it refuses the old access token.
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", token);
+        await Until(() => http.GetAsync(AccountStandIn.BaseUrl + "api/user/profile").Result.StatusCode == HttpStatusCode.Unauthorized);
     }
 
     [AvaloniaFact]

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using Spine.MVVM.ViewModel;
@@ -41,6 +43,29 @@ public class SessionTests
             main.LogoutCommand.Execute(null);
             await Until(() => root.CurrentViewModel is LoginViewModel);
             Assert.Equal(remember ? "demo@example.com" : "", ((LoginViewModel)root.CurrentViewModel!).Email ?? "");
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task Logout_WhileTheServerDoesNotAnswer_ReturnsToLoginAtOnce()
+    {
+        using var services = App.BuildServices();
+        var root = services.GetRequiredService<RootViewModel>();
+        var main = await SignIn(root);
+        AccountStandIn.Stop();
+        // Takes the program's connections and never answers them.
+        var silent = new TcpListener(IPAddress.Loopback, AccountStandIn.Port);
+        silent.Start();
+        try
+        {
+            main.LogoutCommand.Execute(null);
+            await Until(() => root.CurrentViewModel is LoginViewModel, 1000);
+            Assert.False(services.GetRequiredService<IUserService>().IsLoggedIn);
+        }
+        finally
+        {
+            silent.Stop();
+            AccountStandIn.Start();
         }
     }
 

@@ -5,6 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Spine.Common;
 using Spine.Common.Enums;
+using Spine.Service.Communication.Http;
 using Spine.Service.Communication.Serial.Processing;
 using Spine.Service.Device;
 using Spine.Service.Localization;
@@ -22,6 +23,7 @@ namespace Spine.MVVM.ViewModel;
 public partial class MainViewModel : ViewModelBase
 {
     private readonly IUserService _userService;
+    private readonly IAuthService _authService;
     private readonly IGloveDeviceStateService _gloveDeviceStateService;
     private readonly GloveDeviceStore _gloveDeviceStore;
     private readonly ISerialDataProcessor _serialDataProcessor;
@@ -58,6 +60,7 @@ public partial class MainViewModel : ViewModelBase
 
     public MainViewModel(
         IUserService userService,
+        IAuthService authService,
         IGloveDeviceStateService gloveDeviceStateService,
         GloveDeviceStore gloveDeviceStore,
         ISerialDataProcessor serialDataProcessor,
@@ -73,6 +76,7 @@ public partial class MainViewModel : ViewModelBase
         AppUpdateViewModel appUpdateVm)
     {
         _userService = userService;
+        _authService = authService;
         _gloveDeviceStateService = gloveDeviceStateService;
         _gloveDeviceStore = gloveDeviceStore;
         _serialDataProcessor = serialDataProcessor;
@@ -121,6 +125,9 @@ public partial class MainViewModel : ViewModelBase
     [RelayCommand]
     private void Logout()
     {
+        // The server is told without waiting: a failed call still ends the session here.
+        if (_userService.SessionMode == AuthSessionMode.OnlineJwt && !string.IsNullOrWhiteSpace(_userService.AccessToken))
+            _ = _authService.LogoutAsync(_userService.AccessToken);
         _userService.Logout();
         LogoutRequested?.Invoke();
     }
