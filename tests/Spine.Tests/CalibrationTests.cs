@@ -32,7 +32,7 @@ public class CalibrationTests
 {
     /// <summary>Axis sensor frame (THUMB..PINKY, BACK, THUMB..PINKY distal): each finger bent about X by
     /// (proximal, distal) degrees on top of a per-sensor mounting offset; the back stays level.</summary>
-    private static float[] Pose(params (float Prox, float Dist)[] fingers)
+    internal static float[] Pose(params (float Prox, float Dist)[] fingers)
     {
         var raw = new float[44];
         for (int i = 0; i < 11; i++)
@@ -46,7 +46,7 @@ public class CalibrationTests
     }
 
     private static readonly float[] Flat = Pose(new (float, float)[5]);
-    private static readonly float[] Fist = Pose((30, 40), (70, 100), (70, 100), (70, 100), (70, 100));
+    internal static readonly float[] Fist = Pose((30, 40), (70, 100), (70, 100), (70, 100), (70, 100));
 
     private static float[] Pinch(int finger)
     {

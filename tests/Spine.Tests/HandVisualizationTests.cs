@@ -1,8 +1,14 @@
 using System.Numerics;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
+using Avalonia.Platform;
+using Spine.Common.Enums;
+using Spine.MVVM.Model.HandVisualization;
 using Spine.MVVM.Model.Recording;
 using Spine.MVVM.ViewModel;
+using Spine.Service.HandSDK;
+using Spine.Service.HandVisualization.Pose;
+using Spine.Service.HandVisualization.Skinning;
 using Spine.Service.Recording;
 using Xunit;
 using static Spine.Tests.TestSupport;
@@ -67,6 +73,38 @@ public class HandVisualizationTests
 
         vm.ClosePlaybackCommand.Execute(null);
         Assert.True(vm.IsIdleMode);
+    }
+
+    [AvaloniaFact]
+    public void Skinned_hands_carry_every_mapped_bone_and_follow_the_hand_library()
+    {
+        using var sp = App.BuildServices();
+        var hand = sp.GetRequiredService<IHandSdkService>();
+        foreach (var side in new[] { HandSide.Left, HandSide.Right })
+        {
+            // As HandGlControl loads the skinned mode, against the hand library's links.
+            string name = side == HandSide.Left ? "left" : "right";
+            hand.ProcessAxis(CalibrationTests.Fist, side);
+            var links = hand.OutputLinkNames(side);
+            var defs = HandJointDef.FromOutputLinks(links);
+            var jointToNode = defs.ToDictionary(d => d.Name, d => d.NodeIndex, StringComparer.OrdinalIgnoreCase);
+            using var stream = AssetLoader.Open(new Uri($"avares://Spine/Assets/HandVisualization/gltf/hand_{name}.glb"));
+            var asset = SkinnedGltfAsset.LoadFromStream(stream);
+            var skeleton = GltfSkeleton.FromAsset(asset);
+            var retarget = GltfHandPose.BuildBaseRetargetMap(name);
+            var pose = new GltfHandPose(asset, skeleton, retarget, jointToNode);
+
+            var tracked = NativeWorldPose.ToNodeWorld(hand.WorldTransforms(side), links, jointToNode, defs.Length);
+            var posed = skeleton.Evaluate(pose.ComputeLocalDeltas(tracked));
+            var bind = skeleton.BindPoseWorld();
+            foreach (var (bone, link) in retarget.Where(r => r.Key != "Armature"))
+            {
+                int b = asset.BoneIndexByName[bone];
+                var want = Quaternion.CreateFromRotationMatrix(tracked[jointToNode[link]]);
+                Assert.True(MathF.Abs(Quaternion.Dot(want, Quaternion.CreateFromRotationMatrix(posed[b]))) > 0.9999f, $"{bone} does not follow {link}");
+                Assert.NotEqual(bind[b], posed[b]);
+            }
+        }
     }
 
     private static Vector4 ToV(Quaternion q) => new(q.X, q.Y, q.Z, q.W);

@@ -217,14 +217,11 @@ public partial class HandVisualizationView : UserControl
                 new Setter(Layoutable.HeightProperty, 30d),
                 new Setter(TemplatedControl.BackgroundProperty, ColorBrush(0x00FFFFFF)),
                 new Setter(TemplatedControl.BorderThicknessProperty, new Thickness(0)),
-                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<ToggleButton>((toggle, scope) => new Border
+                new Setter(TemplatedControl.TemplateProperty, new FuncControlTemplate<ToggleButton>((toggle, scope) =>
                 {
-                    Name = "Track",
-                    Width = 58,
-                    Height = 30,
-                    CornerRadius = new CornerRadius(15),
-                    Background = ColorBrush(0xFF4A4A4A),
-                    Child = new Border
+                    // What the styles below change is set with Template priority, as compiled
+                    // XAML templates do; a local value would win over those styles.
+                    var thumb = new Border
                     {
                         Name = "Thumb",
                         Width = 26,
@@ -233,8 +230,18 @@ public partial class HandVisualizationView : UserControl
                         Background = ColorBrush(0xFFFFFFFF),
                         HorizontalAlignment = HorizontalAlignment.Left,
                         VerticalAlignment = VerticalAlignment.Center,
-                        Margin = new Thickness(2, 0, 0, 0),
-                    },
+                    };
+                    thumb.SetValue(Layoutable.MarginProperty, new Thickness(2, 0, 0, 0), BindingPriority.Template);
+                    var track = new Border
+                    {
+                        Name = "Track",
+                        Width = 58,
+                        Height = 30,
+                        CornerRadius = new CornerRadius(15),
+                        Child = thumb,
+                    };
+                    track.SetValue(Border.BackgroundProperty, ColorBrush(0xFF4A4A4A), BindingPriority.Template);
+                    return track;
                 })),
             },
         });
