@@ -32,7 +32,7 @@ public class CalibrationTests
 {
     /// <summary>Axis sensor frame (THUMB..PINKY, BACK, THUMB..PINKY distal): each finger bent about X by
     /// (proximal, distal) degrees on top of a per-sensor mounting offset; the back stays level.</summary>
-    internal static float[] Pose(params (float Prox, float Dist)[] fingers)
+    private static float[] Pose(params (float Prox, float Dist)[] fingers)
     {
         var raw = new float[44];
         for (int i = 0; i < 11; i++)
