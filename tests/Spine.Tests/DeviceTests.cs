@@ -127,8 +127,9 @@ public class DeviceTests
     {
         var sp = Services;
         var store = new GloveDeviceStore(sp.GetRequiredService<IAppSettingsService>());
-        store.RecognizedDevices = [new GloveDevice("p", DeviceKind.AxisGlove, sp.GetRequiredService<ILogManager>(),
-            sp.GetRequiredService<ISerialPortManager>(), sp.GetRequiredService<IGloveDeviceActionService>())];
+        store.RecognizedDevices = [.. new[] { ("p", DeviceKind.AxisGlove), ("a", DeviceKind.AtlasGlove) }.Select(d =>
+            new GloveDevice(d.Item1, d.Item2, sp.GetRequiredService<ILogManager>(),
+                sp.GetRequiredService<ISerialPortManager>(), sp.GetRequiredService<IGloveDeviceActionService>()))];
         var parser = new SerialMessageParser(store);
         var got = new List<ParsedMessage>();
         parser.MessageParsed += got.Add;
@@ -142,6 +143,13 @@ public class DeviceTests
         Assert.Equal([FrameKind.AxisFF44, FrameKind.AxisFF45], got.Select(m => m.FrameKind));
         Assert.Equal(77, got[0].Battery);
         Assert.All(got, m => Assert.Equal("p", m.PortName));
+
+        // Atlas: a full frame with FE in its payload, split across reads, then a short frame.
+        got.Clear();
+        byte[] atlas = [0xFF, 0x10, .. new byte[5], 0xFE, .. new byte[42], 60, 0xFE];
+        parser.AppendData("a", [.. atlas[..20]]);
+        parser.AppendData("a", [.. atlas[20..], 0xFF, 0x11, 1, 2, 61, 0xFE, .. atlas]);
+        Assert.Equal([(0x10, 48, 60), (0x11, 2, 61)], got.Take(2).Select(m => ((int)m.Command, m.Data!.Count, (int)m.Battery)));
     }
 
     [AvaloniaFact]

@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Spine.Common.Enums;
 using Spine.Service.Diagnostics;
 using Spine.Service.Firmware;
 using Velopack;
@@ -76,8 +77,9 @@ public class VelopackAppUpdateService : IAppUpdateService
                     : update.TargetFullRelease.NotesMarkdown,
             };
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            _logManager.AddLog("Update check failed: " + ex.Message, LogSource.Server, LogLevel.Warning);
             return null;
         }
     }

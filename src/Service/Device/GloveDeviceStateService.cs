@@ -60,16 +60,16 @@ public class GloveDeviceStateService : IGloveDeviceStateService
     }
 
     /// <summary>
-    /// Only the IsConnected flag changes here; no command goes to the port.
+    /// Only the device's command state changes here; no command goes to the port.
     /// </summary>
     public void StartVibration(GloveDevice device)
     {
-        device.IsConnected = true;
+        device.DeviceCommandType = GloveDeviceCommandType.Client_Vibrate;
     }
 
     public void StopVibration(GloveDevice device)
     {
-        device.IsConnected = false;
+        device.DeviceCommandType = GloveDeviceCommandType.None;
     }
 
     public void SetVibration(GloveDevice device, Finger finger, int strength)

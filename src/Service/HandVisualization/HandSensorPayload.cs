@@ -58,11 +58,11 @@ namespace Spine.Service.HandVisualization
                     continue;
                 }
 
-                // This path reads each slot as x, y, z, w.
-                float x = raw[rawOffset + 0];
-                float y = raw[rawOffset + 1];
-                float z = raw[rawOffset + 2];
-                float w = raw[rawOffset + 3];
+                // Each slot is w, x, y, z.
+                float w = raw[rawOffset + 0];
+                float x = raw[rawOffset + 1];
+                float y = raw[rawOffset + 2];
+                float z = raw[rawOffset + 3];
                 rawOffset += 4;
 
                 // Quaternion.Normalize on an all-zero slot divides by zero and gives NaN

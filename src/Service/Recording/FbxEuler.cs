@@ -60,9 +60,9 @@ public static class FbxEuler
                 else
                 {
                     // In gimbal lock only the combined rotation is known, so this angle is set to
-                    // zero and the whole rotation goes into x.
+                    // zero and the whole rotation goes into x; its sign follows the middle angle's.
                     z = 0f;
-                    x = MathF.Atan2(-m21, m22);
+                    x = MathF.Atan2(MathF.Sign(sy) * m21, m22);
                 }
                 break;
             }

@@ -176,8 +176,9 @@ public class ConnectivityService : IConnectivityService, IDisposable
             return;
         }
 
-        // Set before Stop so later Start or CheckNowAsync calls throw.
-        _disposed = true;
+        // Stop runs first, since it returns early once disposed; later Start or CheckNowAsync
+        // calls throw.
         Stop();
+        _disposed = true;
     }
 }

@@ -100,8 +100,11 @@ namespace Spine.Service.Communication.Http
                 // 폭 제약 없이 원본 크기로 디코딩(판서식 모드에서 이미지를 화면에 넓게 표시).
                 // 캐시에 다른 인스턴스가 이미 들어 있으면 그것을 반환(첫 호출이 이김)하며 새 항목은 폐기된다.
                 var bitmap = new Bitmap(ms);
-                // When two calls race, the first bitmap stored wins and is returned to both.
-                return _thumbnailCache.GetOrAdd(cacheKey, bitmap);
+                // When two calls race, the first bitmap stored wins and is returned to both; the
+                // losing one is disposed.
+                var stored = _thumbnailCache.GetOrAdd(cacheKey, bitmap);
+                if (!ReferenceEquals(stored, bitmap)) bitmap.Dispose();
+                return stored;
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {

@@ -148,7 +148,6 @@ public sealed class GltfHandPose
             // Thumb — two-link CMC parent (thumb_0 → cmc0, thumb_1 → cmc1).
             ["b_thumb_0"]     = $"{s}_thumb_cmc0",
             ["b_thumb_1"]     = $"{s}_thumb_cmc1",
-            ["Armature"]      = $"{s}_thumb_cmc1",
             ["b_thumb_2"]     = $"{s}_thumb_mcp",
             ["b_thumb_3"]     = $"{s}_thumb_ip",
         };

@@ -167,9 +167,9 @@ public class ConnectivityService : IConnectivityService, IDisposable
         if (_disposed)
             return;
 
-        // Set before Stop so later Start and CheckNowAsync calls throw, while Stop itself still
-        // unsubscribes once.
-        _disposed = true;
+        // Stop runs first, since it returns early once disposed; later Start and CheckNowAsync
+        // calls throw.
         Stop();
+        _disposed = true;
     }
 }

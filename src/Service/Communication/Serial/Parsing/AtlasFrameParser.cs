@@ -13,30 +13,36 @@ public sealed class AtlasFrameParser : IFrameParser
 {
     private const byte StartByte = 0xFF;
     private const byte EndByte = 0xFE;
+    private const int FrameLength = 52;
 
     public void ExtractFrames(List<byte> buffer, Action<ParsedMessage> emit)
     {
         while (true)
         {
-            // The frame runs from the first FF to the next FE after it; bytes before the FF are
-            // dropped with the frame, and an unfinished frame stays buffered.
+            // A full frame ends at its fixed FE, so an FE inside the payload does not cut it;
+            // otherwise the frame runs from the first FF to the next FE after it. Bytes before the
+            // FF are dropped with the frame, and until a full frame's length is buffered it waits.
             int startIndex = buffer.IndexOf(StartByte);
-            int endIndex = startIndex >= 0 ? buffer.IndexOf(EndByte, startIndex + 1) : -1;
+            if (startIndex == -1 || buffer.Count - startIndex < FrameLength)
+                break;
+            int endIndex = buffer[startIndex + FrameLength - 1] == EndByte
+                ? startIndex + FrameLength - 1
+                : buffer.IndexOf(EndByte, startIndex + 1);
 
-            if (startIndex == -1 || endIndex == -1)
+            if (endIndex == -1)
                 break;
 
             var frame = buffer.GetRange(startIndex, endIndex - startIndex + 1);
 
-            // Takes at most 49 bytes after FF, so command plus a 48-byte payload; shorter frames
-            // yield whatever bytes exist.
-            byte[] data = [.. buffer.Skip(startIndex + 1).Take(49)];
+            // Takes the frame's bytes between FF and the battery, at most 49: command plus a
+            // 48-byte payload; shorter frames yield whatever bytes they have.
+            byte[] data = [.. frame.Skip(1).Take(Math.Min(49, frame.Count - 3))];
             // Battery is the byte just before FE.
             byte battery = buffer[endIndex - 1];
             buffer.RemoveRange(0, endIndex + 1);
 
-            // An FF directly followed by FE has nothing before the end byte and is discarded
-            // without output.
+            // A frame with no command byte before its battery (FF FE, or FF battery FE) is
+            // discarded without output.
             if (data.Length == 0)
                 continue;
 
