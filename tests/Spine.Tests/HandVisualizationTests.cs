@@ -1,10 +1,17 @@
 using System.Numerics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using Avalonia.Platform;
 using Spine.Common.Enums;
 using Spine.MVVM.Model.HandVisualization;
 using Spine.MVVM.Model.Recording;
+using Spine.MVVM.View;
 using Spine.MVVM.ViewModel;
 using Spine.Service.HandSDK;
 using Spine.Service.HandVisualization.Pose;
@@ -68,8 +75,18 @@ public class HandVisualizationTests
         Assert.Equal(2, vm.PlaybackIndex);
         vm.StepBackwardCommand.Execute(null);
         Assert.Equal(1, vm.PlaybackIndex);
-        vm.Seek(0);
+        // Dragging the view's slider thumb back to the start seeks there on release.
+        var window = new Window { Width = 1280, Height = 800, Content = new HandVisualizationView { DataContext = vm } };
+        window.Show();
+        var slider = window.GetVisualDescendants().OfType<Slider>().Single(s => s.Name == "PlaybackSlider");
+        var thumb = slider.GetVisualDescendants().OfType<Thumb>().Single();
+        var from = thumb.TranslatePoint(thumb.Bounds.Center - thumb.Bounds.Position, window)!.Value;
+        var to = slider.TranslatePoint(new Point(0, slider.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(from, MouseButton.Left);
+        window.MouseMove(to);
+        window.MouseUp(to, MouseButton.Left);
         Assert.Equal(0, vm.PlaybackIndex);
+        window.Close();
 
         vm.ClosePlaybackCommand.Execute(null);
         Assert.True(vm.IsIdleMode);
@@ -97,7 +114,7 @@ public class HandVisualizationTests
             var tracked = NativeWorldPose.ToNodeWorld(hand.WorldTransforms(side), links, jointToNode, defs.Length);
             var posed = skeleton.Evaluate(pose.ComputeLocalDeltas(tracked));
             var bind = skeleton.BindPoseWorld();
-            foreach (var (bone, link) in retarget.Where(r => r.Key != "Armature"))
+            foreach (var (bone, link) in retarget)
             {
                 int b = asset.BoneIndexByName[bone];
                 var want = Quaternion.CreateFromRotationMatrix(tracked[jointToNode[link]]);

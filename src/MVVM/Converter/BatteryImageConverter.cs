@@ -45,7 +45,8 @@ namespace Spine.MVVM.Converter
                 try
                 {
                     // 이미지 로드 시도
-                    return new Bitmap(AssetLoader.Open(new Uri(imagePath)));
+                    using var stream = AssetLoader.Open(new Uri(imagePath));
+                    return new Bitmap(stream);
                 }
                 catch (Exception)
                 {

@@ -26,7 +26,8 @@ namespace Spine.MVVM.Converter
             try
             {
                 // 이미지 파일을 읽어 Avalonia에서 표시할 수 있는 Bitmap 객체로 변환합니다.
-                return new Bitmap(AssetLoader.Open(new Uri(imagePath)));
+                using var stream = AssetLoader.Open(new Uri(imagePath));
+                return new Bitmap(stream);
             }
             catch (Exception)
             {

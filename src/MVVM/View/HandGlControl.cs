@@ -244,8 +244,9 @@ public class HandGlControl : OpenGlControlBase
     protected override void OnOpenGlDeinit(GlInterface gl)
     {
         // GL resources are released while the context is still valid; a later init builds a new
-        // renderer.
+        // renderer and loads the last defs into it.
         _renderer?.Dispose();
         _renderer = null;
+        _pendingDefs = JointDefs;
     }
 }

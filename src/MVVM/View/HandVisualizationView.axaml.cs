@@ -259,12 +259,11 @@ public partial class HandVisualizationView : UserControl
             Setters = { new Setter(Border.BackgroundProperty, ColorBrush(0xFFFF7500)) },
         });
 
-        // A left margin of 28 moves the thumb to the right end: 58 track width minus 26 thumb
-        // width minus a 2 right gap gives 30, so the gaps are 28 on the left and 2 on the right...
-        // the thumb actually sits from 28 to 54, which leaves 4 on the right.
+        // A left margin of 30 moves the thumb to the right end: 58 track width minus 26 thumb
+        // width minus a 2 right gap gives 30, mirroring the 2 gap on the left when unchecked.
         Styles.Add(new Style(x => x.OfType<ToggleButton>().Class("SwitchToggle").Class(":checked").Template().OfType<Border>().Name("Thumb"))
         {
-            Setters = { new Setter(Layoutable.MarginProperty, new Thickness(28, 0, 0, 0)) },
+            Setters = { new Setter(Layoutable.MarginProperty, new Thickness(30, 0, 0, 0)) },
         });
 
         // Dims a disabled switch to the same 0.4 opacity used for disabled RecordBtns.
@@ -870,7 +869,7 @@ public partial class HandVisualizationView : UserControl
         PlaybackSlider.Margin = new Thickness(0, 0, 0, 6);
         // The handler is added with AddHandler so it still runs for releases the slider thumb has
         // already marked as handled; ordinary event subscription would miss those.
-        PlaybackSlider.AddHandler(PointerReleasedEvent, PlaybackSlider_PointerReleased, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        PlaybackSlider.AddHandler(PointerReleasedEvent, PlaybackSlider_PointerReleased, RoutingStrategies.Direct | RoutingStrategies.Bubble, handledEventsToo: true);
 
         var timeInfo = new StackPanel
         {

@@ -82,7 +82,7 @@ namespace Spine.MVVM.ViewModel
         public string DownloadFailedText => _localizationService.GetString("AppUpdate_Popup_DownloadFailed");
         public string PanelMessageText => _localizationService.Format("AppUpdate_Panel_Message", LatestVersion);
         public string PanelUpdateButtonText => _localizationService.GetString("AppUpdate_Panel_UpdateButton");
-        public string CloseButtonText => IsDownloading
+        public string CloseButtonText => IsBusy
             ? _localizationService.GetString("AppUpdate_Popup_Cancel")
             : _localizationService.GetString("AppUpdate_Popup_Close");
 
@@ -379,7 +379,11 @@ namespace Spine.MVVM.ViewModel
             OnPropertyChanged(nameof(IsBusy));
         }
 
-        partial void OnIsInstallingChanged(bool value) => OnPropertyChanged(nameof(IsBusy));
+        partial void OnIsInstallingChanged(bool value)
+        {
+            OnPropertyChanged(nameof(CloseButtonText));
+            OnPropertyChanged(nameof(IsBusy));
+        }
 
         partial void OnIsInstallPermissionUnavailableChanged(bool value) => OnPropertyChanged(nameof(InstallPermissionText));
 

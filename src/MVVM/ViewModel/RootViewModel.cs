@@ -376,9 +376,9 @@ public partial class RootViewModel : ViewModelBase
             if (_isHandlingOfflineReconnectPopup || IsOfflineReconnectPopupOpen)
                 return;
 
+            _isHandlingOfflineReconnectPopup = true;
             await DisconnectAllDevicesIfMainExistsAsync();
             await ResetDeviceRuntimeStateIfMainExistsAsync();
-            _isHandlingOfflineReconnectPopup = true;
             IsOfflineReconnectPopupOpen = true;
             return;
         }

@@ -76,7 +76,8 @@ public class GloveImageEntry : INotifyPropertyChanged
         {
             // The path must be an absolute asset URI. A relative path or a missing asset throws,
             // and the catch below turns that into null.
-            return new Bitmap(AssetLoader.Open(new Uri(path)));
+            using var stream = AssetLoader.Open(new Uri(path));
+            return new Bitmap(stream);
         }
         catch
         {

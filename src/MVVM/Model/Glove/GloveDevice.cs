@@ -114,9 +114,9 @@ public class GloveDevice : INotifyPropertyChanged, IDisposable
                 Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     OnPropertyChanged(nameof(DeviceCommStatus));
-                    // Reads the field when the queued call runs, not when it was queued, so two
-                    // quick changes can report the later status twice.
-                    DeviceCommStatusChanged?.Invoke(_deviceCommStatus);
+                    // Reports the status this change set, so two quick changes reach the listener
+                    // in order.
+                    DeviceCommStatusChanged?.Invoke(value);
                 });
             }
         }
