@@ -547,7 +547,8 @@ namespace Spine.MVVM.ViewModel
 
         private static Bitmap LoadBitmap(string uri)
         {
-            return new Bitmap(AssetLoader.Open(new Uri(uri)));
+            using var stream = AssetLoader.Open(new Uri(uri));
+            return new Bitmap(stream);
         }
 
         public void Dispose()
