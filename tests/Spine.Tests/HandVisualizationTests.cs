@@ -80,7 +80,7 @@ public class HandVisualizationTests
         window.Show();
         var slider = window.GetVisualDescendants().OfType<Slider>().Single(s => s.Name == "PlaybackSlider");
         var thumb = slider.GetVisualDescendants().OfType<Thumb>().Single();
-        var from = thumb.TranslatePoint(thumb.Bounds.Center - thumb.Bounds.Position, window)!.Value;
+        var from = thumb.TranslatePoint(new Point(thumb.Bounds.Width / 2, thumb.Bounds.Height / 2), window)!.Value;
         var to = slider.TranslatePoint(new Point(0, slider.Bounds.Height / 2), window)!.Value;
         window.MouseDown(from, MouseButton.Left);
         window.MouseMove(to);
