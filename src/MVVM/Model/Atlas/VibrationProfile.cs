@@ -73,6 +73,6 @@ public class VibrationProfile
 
 		// Values are joined with no separator or padding, so the width of each value follows its
 		// digit count. For example, 10 followed by 5 gives "105".
-		return string.Concat(fingers.Select(f => (int)GetStrength(f)));
+		return string.Concat(fingers.Select(f => GetStrength(f)));
 	}
 }
