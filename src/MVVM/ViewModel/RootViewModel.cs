@@ -211,7 +211,7 @@ public partial class RootViewModel : ViewModelBase
             WindowHeight = 800;
         }
 
-        await RefreshMainTabsIfVisibleAsync();
+        await RefreshMainTabsAsync();
 
         // The loop runs only for an online JWT session with a token and live internet; in any
         // other state an existing loop is stopped.
@@ -396,7 +396,7 @@ public partial class RootViewModel : ViewModelBase
             {
                 _heartbeatService.Start();
                 _licenseMonitorService.Start();
-                await RefreshMainTabsIfVisibleAsync();
+                await RefreshMainTabsAsync();
                 StartBackgroundRefreshLoop();
             }
         }
@@ -458,7 +458,7 @@ public partial class RootViewModel : ViewModelBase
     /// Creates the main view model on demand, because the reconnect path and the loop can run
     /// before ShowMain has created it.
     /// </summary>
-    private async Task RefreshMainTabsIfVisibleAsync()
+    private async Task RefreshMainTabsAsync()
     {
         if (_mainViewModel == null)
         {
@@ -554,7 +554,7 @@ public partial class RootViewModel : ViewModelBase
                 // comes 30 seconds later.
                 try
                 {
-                    await RefreshMainTabsIfVisibleAsync();
+                    await RefreshMainTabsAsync();
                 }
                 catch (Exception)
                 {
