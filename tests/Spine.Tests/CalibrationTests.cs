@@ -141,7 +141,7 @@ public class CalibrationTests
 
         var card = sp.GetRequiredService<GloveDeviceViewModel>();
         card.GloveDevice = glove;
-        card.ViewModelInitialize(HandSide.Left);
+        card.Initialize(HandSide.Left);
         card.ToggleConnectionCommand.Execute(null);
         await Until(() => hand.GetCalibJson(HandSide.Left) == saved);
         // Calibrated, the flat pose is the rest pose: every link rotation is identity.

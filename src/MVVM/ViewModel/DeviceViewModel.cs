@@ -77,10 +77,10 @@ namespace Spine.MVVM.ViewModel
             _localizationService = localizationService;
 
             LeftGlove = services.GetRequiredService<GloveDeviceViewModel>();
-            LeftGlove.ViewModelInitialize(HandSide.Left);
+            LeftGlove.Initialize(HandSide.Left);
             LeftGlove.RequestOpenFeedback += OpenFeedback;
             RightGlove = services.GetRequiredService<GloveDeviceViewModel>();
-            RightGlove.ViewModelInitialize(HandSide.Right);
+            RightGlove.Initialize(HandSide.Right);
             RightGlove.RequestOpenFeedback += OpenFeedback;
 
             // The store has one slot for each callback; this view model is its consumer.

@@ -272,7 +272,7 @@ namespace Spine.MVVM.ViewModel
         /// <summary>
         /// Initializes side and UI bindings only — no device subscriptions.
         /// </summary>
-        public void ViewModelInitialize(HandSide side)
+        public void Initialize(HandSide side)
         {
             if (_disposed) return;
             Side = side;
