@@ -339,8 +339,7 @@ namespace Spine.MVVM.ViewModel
                 language = "ko";
             }
 
-            var url = $"https://www.vendor-site.example/{language}/download/v{version}";
-            _urlOpener.Open(url);
+            _urlOpener.Open($"https://www.vendor-site.example/{language}/download/v{version}");
         }
         // ========== Language ==========
         private void OnLanguageChanged()

@@ -313,8 +313,7 @@ namespace Spine.MVVM.ViewModel
             // so offline restore will then report that no lease was found.
             await _offlineLeaseStoreService.DeleteAsync();
             await _protectedTimeStateService.DeleteAsync();
-            var url = "https://portal.example/register";
-            OpenUrl(url);
+            OpenUrl("https://portal.example/register");
         }
 
 
@@ -323,8 +322,7 @@ namespace Spine.MVVM.ViewModel
         {
             // Unlike registration, this leaves the session and the stored lease in place.
             ResetInputs();
-            var url = "https://portal.example/forgot-password";
-            OpenUrl(url);
+            OpenUrl("https://portal.example/forgot-password");
         }
 
 
