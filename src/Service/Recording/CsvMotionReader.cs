@@ -36,10 +36,10 @@ public static class CsvMotionReader
         for (int j = 0; j < JointsPerHand; j++)
         {
             int c = start + j * 4;
-            quats[j] = new Quaternion(F(cols[c]), F(cols[c + 1]), F(cols[c + 2]), F(cols[c + 3]));
+            quats[j] = new Quaternion(ParseFloat(cols[c]), ParseFloat(cols[c + 1]), ParseFloat(cols[c + 2]), ParseFloat(cols[c + 3]));
         }
         return quats;
     }
 
-    private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
+    private static float ParseFloat(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 }
