@@ -45,9 +45,9 @@ public sealed class AxisQuatHandler
 
     private readonly ConcurrentDictionary<string, Dictionary<int, float[]>> _lastFF44 = new();
     private readonly ConcurrentDictionary<string, Dictionary<int, float[]>> _lastFF45 = new();
-    private readonly ConcurrentDictionary<string, NaNStreak> _naNStreaks = new();
+    private readonly ConcurrentDictionary<string, NaNStreak> _nanStreaks = new();
     // NaN 이 이 시간 이상 연속되면 센서 오류(Error)로 확정
-    private static readonly TimeSpan _naNFaultConfirmDelay = TimeSpan.FromSeconds(3);
+    private static readonly TimeSpan NaNFaultConfirmDelay = TimeSpan.FromSeconds(3);
 
     private sealed class NaNStreak
     {
@@ -93,8 +93,8 @@ public sealed class AxisQuatHandler
         // next frame starts with no held data.
         _lastFF44.TryRemove(portName, out _);
         _lastFF45.TryRemove(portName, out _);
-        _naNStreaks.TryRemove(portName + FF44Key, out _);
-        _naNStreaks.TryRemove(portName + FF45Key, out _);
+        _nanStreaks.TryRemove(portName + FF44Key, out _);
+        _nanStreaks.TryRemove(portName + FF45Key, out _);
         _quatChannelHealth.ClearState(portName + FF44Key);
         _quatChannelHealth.ClearState(portName + FF45Key);
     }
@@ -105,8 +105,8 @@ public sealed class AxisQuatHandler
     /// </summary>
     public void ClearFaultStreaks(string portName)
     {
-        _naNStreaks.TryRemove(portName + FF44Key, out _);
-        _naNStreaks.TryRemove(portName + FF45Key, out _);
+        _nanStreaks.TryRemove(portName + FF44Key, out _);
+        _nanStreaks.TryRemove(portName + FF45Key, out _);
         _quatChannelHealth.ClearState(portName + FF44Key);
         _quatChannelHealth.ClearState(portName + FF45Key);
     }
@@ -115,7 +115,7 @@ public sealed class AxisQuatHandler
     /// 포트에 NaN 스트릭 또는 degenerate 채널 스트릭이 남아있는지 확인
     /// </summary>
     private bool HasActiveAnomaly(string portName) =>
-        _naNStreaks.ContainsKey(portName + FF44Key) || _naNStreaks.ContainsKey(portName + FF45Key) ||
+        _nanStreaks.ContainsKey(portName + FF44Key) || _nanStreaks.ContainsKey(portName + FF45Key) ||
         _quatChannelHealth.HasActiveStreak(portName + FF44Key) || _quatChannelHealth.HasActiveStreak(portName + FF45Key);
 
     /// <summary>내부 상태만 초기화</summary>
@@ -125,7 +125,7 @@ public sealed class AxisQuatHandler
         // streaks.
         _lastFF44.Clear();
         _lastFF45.Clear();
-        _naNStreaks.Clear();
+        _nanStreaks.Clear();
     }
 
     // ---- FF44/FF45 처리 ------------------------------------------------------
@@ -251,7 +251,7 @@ public sealed class AxisQuatHandler
             }
             // A clean frame ends the NaN streak. The next NaN therefore restarts the 3-second
             // grace period.
-            _naNStreaks.TryRemove(streakKey, out _);
+            _nanStreaks.TryRemove(streakKey, out _);
             _quatChannelHealth.ReportHealthy(AxisHealthContext(portName, frameLabel, side, order, quats), order.Length);
             // the per-quat FSM fires the corrective transition the moment the
             // stream is back to good data.
@@ -267,15 +267,15 @@ public sealed class AxisQuatHandler
             return;
         }
 
-        // NaN 이 있으면 3초 유예(_naNFaultConfirmDelay) 동안은 Stopped 로 표시하고,
+        // NaN 이 있으면 3초 유예(NaNFaultConfirmDelay) 동안은 Stopped 로 표시하고,
         // 유예를 넘기면 센서 오류(Error)로 확정한다.
-        var streak = _naNStreaks.GetOrAdd(streakKey, _ => new NaNStreak { StartUtc = DateTime.UtcNow });
+        var streak = _nanStreaks.GetOrAdd(streakKey, _ => new NaNStreak { StartUtc = DateTime.UtcNow });
 
         // 이미 센서 오류 확정된 스트릭은 상태를 건드리지 않음 — 정상 프레임 복귀 또는
         // ClearFaultStreaks 시 초기화된다.
         if (streak.FaultConfirmed) return;
 
-        if (DateTime.UtcNow - streak.StartUtc < _naNFaultConfirmDelay)
+        if (DateTime.UtcNow - streak.StartUtc < NaNFaultConfirmDelay)
         {
             // GloveDeviceFsm.Trigger.NaN — Operational → Stopped
             if (device.Fsm.CanFire(GloveDeviceFsm.Trigger.NaN))
