@@ -75,10 +75,10 @@ public sealed class AxisQuatHandler
     {
         if (message.Data is not { } payload) return;
 
-        var device = _gloveDeviceStore.GetDeviceRoleByPortName(message.PortName);
+        var role = _gloveDeviceStore.GetDeviceRoleByPortName(message.PortName);
         // Any role other than LeftHand is treated as the right hand, including a port with no
         // assigned role.
-        var side = device == GloveDeviceRole.LeftHand ? HandSide.Left : HandSide.Right;
+        var side = role == GloveDeviceRole.LeftHand ? HandSide.Left : HandSide.Right;
 
         switch (message.FrameKind)
         {
