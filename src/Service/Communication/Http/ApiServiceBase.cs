@@ -251,20 +251,20 @@ public abstract class ApiServiceBase
                 WeakReferenceMessenger.Default.Send(new SessionInvalidatedMessage(reason));
                 return false;
             }
-            RefreshResponse? refreshBodyObj = refreshBodyEnvelope?.Data;
+            RefreshResponse? refreshData = refreshBodyEnvelope?.Data;
 
-            if (!refreshResponse.IsSuccessStatusCode || refreshBodyEnvelope?.Success != true || refreshBodyObj == null)
+            if (!refreshResponse.IsSuccessStatusCode || refreshBodyEnvelope?.Success != true || refreshData == null)
             {
                 return false;
             }
 
             // Both tokens are required; storing a half pair would break the next refresh.
-            if (string.IsNullOrWhiteSpace(refreshBodyObj.access_token) || string.IsNullOrWhiteSpace(refreshBodyObj.refresh_token))
+            if (string.IsNullOrWhiteSpace(refreshData.access_token) || string.IsNullOrWhiteSpace(refreshData.refresh_token))
             {
                 return false;
             }
 
-            UserService.UpdateTokens(refreshBodyObj.access_token, refreshBodyObj.refresh_token, refreshBodyObj.token_type);
+            UserService.UpdateTokens(refreshData.access_token, refreshData.refresh_token, refreshData.token_type);
             return true;
         }
         catch (Exception)

@@ -63,8 +63,8 @@ public class AtlasFirmwareService : ApiServiceBase, IAtlasFirmwareService
 
     public async Task<ApiResult<AtlasSerialCheckResponse>> CheckSerialAsync(string serial, string version, CancellationToken ct = default)
     {
-        var payloadObj = new AtlasSerialCheckRequest { Serial = serial, Version = version };
-        var payloadJson = JsonSerializer.Serialize(payloadObj, ApiJson.Default);
+        var payload = new AtlasSerialCheckRequest { Serial = serial, Version = version };
+        var payloadJson = JsonSerializer.Serialize(payload, ApiJson.Default);
 
         using var content = new StringContent(payloadJson, Encoding.UTF8, "application/json");
         using var request = CreateRequest(HttpMethod.Post, "atlas/serial/check", UserService.AccessToken, content);
@@ -154,8 +154,8 @@ public class AtlasFirmwareService : ApiServiceBase, IAtlasFirmwareService
 
     public async Task<ApiResult<AtlasFirmwareReportResponse>> ReportFirmwareAsync(string serialNum, string version, CancellationToken ct = default)
     {
-        var payloadObj = new AtlasFirmwareReportRequest { Version = version };
-        var payloadJson = JsonSerializer.Serialize(payloadObj, ApiJson.Default);
+        var payload = new AtlasFirmwareReportRequest { Version = version };
+        var payloadJson = JsonSerializer.Serialize(payload, ApiJson.Default);
 
         using var content = new StringContent(payloadJson, Encoding.UTF8, "application/json");
         using var request = CreateRequest(HttpMethod.Patch, $"atlas/device/{Uri.EscapeDataString(serialNum)}/firmware", UserService.AccessToken, content);
