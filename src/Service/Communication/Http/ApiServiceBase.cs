@@ -110,11 +110,11 @@ public abstract class ApiServiceBase
 
             // Checked before the status code, so reuse ends the session even if the server
             // answered 2xx.
-            if (meta?.ErrorCode == "token_reuse_detected")
+            if (meta?.ErrorCode == ApiErrorCode.TokenReuseDetected)
             {
                 UserService.Logout();
-                WeakReferenceMessenger.Default.Send(new SessionInvalidatedMessage("token_reuse_detected"));
-                throw new ApiException("token_reuse_detected", (int)response.StatusCode, lang, meta.Message);
+                WeakReferenceMessenger.Default.Send(new SessionInvalidatedMessage(ApiErrorCode.TokenReuseDetected));
+                throw new ApiException(ApiErrorCode.TokenReuseDetected, (int)response.StatusCode, lang, meta.Message);
             }
 
             if (!response.IsSuccessStatusCode)
@@ -131,7 +131,7 @@ public abstract class ApiServiceBase
             if (meta != null && meta.Success == false)
             {
                 throw new ApiException(
-                    !string.IsNullOrWhiteSpace(meta.ErrorCode) ? meta.ErrorCode : "internal_server_error",
+                    !string.IsNullOrWhiteSpace(meta.ErrorCode) ? meta.ErrorCode : ApiErrorCode.InternalServerError,
                     (int)response.StatusCode,
                     lang,
                     meta.Message
@@ -145,7 +145,7 @@ public abstract class ApiServiceBase
             // a default value.
             if (result == null)
             {
-                throw new ApiException("internal_server_error", (int)response.StatusCode, lang);
+                throw new ApiException(ApiErrorCode.InternalServerError, (int)response.StatusCode, lang);
             }
 
             return result;
@@ -157,17 +157,17 @@ public abstract class ApiServiceBase
         catch (HttpRequestException ex)
         {
             string lang = LocalizationService.CurrentLanguageCode;
-            throw new ApiException("network_error", 0, lang, ex.Message);
+            throw new ApiException(ApiErrorCode.NetworkError, 0, lang, ex.Message);
         }
         catch (TaskCanceledException ex)
         {
             string lang = LocalizationService.CurrentLanguageCode;
-            throw new ApiException("network_error", 0, lang, ex.Message);
+            throw new ApiException(ApiErrorCode.NetworkError, 0, lang, ex.Message);
         }
         catch (Exception ex)
         {
             string lang = LocalizationService.CurrentLanguageCode;
-            throw new ApiException("internal_server_error", 0, lang, ex.Message);
+            throw new ApiException(ApiErrorCode.InternalServerError, 0, lang, ex.Message);
         }
         finally
         {
@@ -193,11 +193,11 @@ public abstract class ApiServiceBase
     {
         return statusCode switch
         {
-            System.Net.HttpStatusCode.Unauthorized => "unauthorized",
-            System.Net.HttpStatusCode.Forbidden => "forbidden",
-            System.Net.HttpStatusCode.NotFound => "not_found",
-            System.Net.HttpStatusCode.UnprocessableEntity => "validation_error",
-            _ => "internal_server_error"
+            System.Net.HttpStatusCode.Unauthorized => ApiErrorCode.Unauthorized,
+            System.Net.HttpStatusCode.Forbidden => ApiErrorCode.Forbidden,
+            System.Net.HttpStatusCode.NotFound => ApiErrorCode.NotFound,
+            System.Net.HttpStatusCode.UnprocessableEntity => ApiErrorCode.ValidationError,
+            _ => ApiErrorCode.InternalServerError
         };
     }
 
@@ -246,7 +246,7 @@ public abstract class ApiServiceBase
             if (refreshResponse.StatusCode == System.Net.HttpStatusCode.Unauthorized
                 || refreshResponse.StatusCode == System.Net.HttpStatusCode.Forbidden)
             {
-                string reason = refreshBodyEnvelope?.ErrorCode ?? "session_expired";
+                string reason = refreshBodyEnvelope?.ErrorCode ?? ApiErrorCode.SessionExpired;
                 UserService.Logout();
                 WeakReferenceMessenger.Default.Send(new SessionInvalidatedMessage(reason));
                 return false;
