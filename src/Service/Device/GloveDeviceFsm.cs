@@ -98,7 +98,7 @@ namespace Spine.Service.Device
             }
         }
 
-        private void OnWatingForData()
+        private void OnWaitingForData()
         {
             _gloveDevice.Connect();
             _gloveDevice.DeviceCommStatus = GloveDeviceCommStatus.Connecting;
@@ -189,7 +189,7 @@ namespace Spine.Service.Device
 
             // Waiting for first data sample to become available to confirm sensor readiness
             _sm.Configure(State.WaitingForData)
-               .OnEntry(OnWatingForData)
+               .OnEntry(OnWaitingForData)
                .Permit(Trigger.GoodQuat, State.Ready)
                .Permit(Trigger.NaN, State.RecoveringNaN)
                .Permit(Trigger.SensorFault, State.Error)
