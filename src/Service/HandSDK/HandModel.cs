@@ -74,13 +74,13 @@ public sealed class HandModel : IDisposable
     public string ProfileName => _profileName;
 
     /// <summary>Cached joint names parallel to Q.</summary>
-    public IReadOnlyList<string> JointName => _jointNames;
+    public IReadOnlyList<string> JointNames => _jointNames;
 
     /// <summary>Cached output link names parallel to output quats.</summary>
-    public IReadOnlyList<string> OutputLinkName => _outputLinkNames;
+    public IReadOnlyList<string> OutputLinkNames => _outputLinkNames;
 
     /// <summary>Cached sensor link names parallel to finger errors.</summary>
-    public IReadOnlyList<string> SensorLinkName => _sensorLinkNames;
+    public IReadOnlyList<string> SensorLinkNames => _sensorLinkNames;
 
     /// <summary>Run one IK update on raw sensor data. Returns an invalid status with NaN loss when !IsValid or raw is null.</summary>
     public UpdateStatus Update(float[] raw)

@@ -179,7 +179,7 @@ public partial class HandSdkService : IHandSdkService, IDisposable
         {
             var handle = _lastUpdated[(int)side];
             float[] q = handle?.Q();
-            var names = handle?.JointName;
+            var names = handle?.JointNames;
             if (q == null || names == null) return (Array.Empty<string>(), Array.Empty<float>());
 
             // The root-mount slots come first, so the usable count is the shorter of Q and the
@@ -227,7 +227,7 @@ public partial class HandSdkService : IHandSdkService, IDisposable
         // Reads without the update lock. Before any solve, it falls back to the atlas handle's
         // names.
         var handle = _lastUpdated[(int)side] ?? _device[(int)side, 0];
-        return handle?.OutputLinkName ?? Array.Empty<string>();
+        return handle?.OutputLinkNames ?? Array.Empty<string>();
     }
 
 
