@@ -11,7 +11,7 @@ public partial class HandSdkService
     {
         lock (_updateLock)
         {
-            var handle = _device[(int)side, axis ? 1 : 0];
+            var handle = _deviceModels[(int)side, axis ? 1 : 0];
             if (handle == null) return Array.Empty<float>();
             handle.Update(rawData);
             _lastUpdated[(int)side] = handle;

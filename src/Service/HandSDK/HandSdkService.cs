@@ -24,7 +24,7 @@ public partial class HandSdkService : IHandSdkService, IDisposable
     }
 
     // Per-device model handles, [side, BO_ATLAS=0 | BO_AXIS=1].
-    private readonly HandModel[,] _device = new HandModel[2, 2];
+    private readonly HandModel[,] _deviceModels = new HandModel[2, 2];
 
     private const string Profile = "base";
 
@@ -90,17 +90,17 @@ public partial class HandSdkService : IHandSdkService, IDisposable
             {
                 // BO_ATLAS drives the atlas glove; BO_AXIS drives the axis glove
                 // with the axis profile.
-                _device[s, 0] = new HandModel(side, profile, false, DefaultIkSteps, handSdkRoot);
-                _device[s, 1] = new HandModel(side, AxisProfileOf(profile), true, DefaultIkSteps, handSdkRoot);
+                _deviceModels[s, 0] = new HandModel(side, profile, false, DefaultIkSteps, handSdkRoot);
+                _deviceModels[s, 1] = new HandModel(side, AxisProfileOf(profile), true, DefaultIkSteps, handSdkRoot);
             }
             catch (Exception ex)
             {
                 // A failure creating either model drops both for this side, so the side never runs
                 // with one device kind missing.
-                _device[s, 0]?.Dispose();
-                _device[s, 1]?.Dispose();
-                _device[s, 0] = null;
-                _device[s, 1] = null;
+                _deviceModels[s, 0]?.Dispose();
+                _deviceModels[s, 1]?.Dispose();
+                _deviceModels[s, 0] = null;
+                _deviceModels[s, 1] = null;
                 LogSdkUnavailable($"{side} model creation failed(profile={profile}): {ex.Message}");
                 continue;
             }
@@ -108,15 +108,15 @@ public partial class HandSdkService : IHandSdkService, IDisposable
             // Reapplies the flag held by this service, so a value set before the handles existed
             // carries over to new models.
             bool enabled = _calibEnabled[s];
-            _device[s, 0]?.SetCalibEnabled(enabled);
-            _device[s, 1]?.SetCalibEnabled(enabled);
+            _deviceModels[s, 0]?.SetCalibEnabled(enabled);
+            _deviceModels[s, 1]?.SetCalibEnabled(enabled);
         }
     }
 
     /// <summary>Left-side atlas and axis model profiles with their sensor counts.</summary>
     public string ModelSummary() =>
-        $"atlas={_device[0, 0]?.ProfileName}(sensors {_device[0, 0]?.SensorCount}) " +
-        $"axis={_device[0, 1]?.ProfileName}(sensors {_device[0, 1]?.SensorCount})";
+        $"atlas={_deviceModels[0, 0]?.ProfileName}(sensors {_deviceModels[0, 0]?.SensorCount}) " +
+        $"axis={_deviceModels[0, 1]?.ProfileName}(sensors {_deviceModels[0, 1]?.SensorCount})";
 
 
     /// <summary>Take the buffered native-lifecycle diagnostics (SDK-unavailable reasons
@@ -154,8 +154,8 @@ public partial class HandSdkService : IHandSdkService, IDisposable
         for (int s = 0; s < 2; s++)
         for (int d = 0; d < 2; d++)
         {
-            _device[s, d]?.Dispose();
-            _device[s, d] = null;
+            _deviceModels[s, d]?.Dispose();
+            _deviceModels[s, d] = null;
         }
 
         for (int s = 0; s < 2; s++)
@@ -226,7 +226,7 @@ public partial class HandSdkService : IHandSdkService, IDisposable
     {
         // Reads without the update lock. Before any solve, it falls back to the atlas handle's
         // names.
-        var handle = _lastUpdated[(int)side] ?? _device[(int)side, 0];
+        var handle = _lastUpdated[(int)side] ?? _deviceModels[(int)side, 0];
         return handle?.OutputLinkNames ?? Array.Empty<string>();
     }
 
@@ -293,8 +293,8 @@ public partial class HandSdkService : IHandSdkService, IDisposable
 
         var handle = device?.Kind switch
         {
-            DeviceKind.AtlasGlove => _device[(int)side, 0],
-            DeviceKind.AxisGlove => _device[(int)side, 1],
+            DeviceKind.AtlasGlove => _deviceModels[(int)side, 0],
+            DeviceKind.AxisGlove => _deviceModels[(int)side, 1],
             _ => null,
         };
         if (handle == null)
@@ -431,8 +431,8 @@ public partial class HandSdkService : IHandSdkService, IDisposable
         {
             // Stored even when both handles are null, so CreateHandles can apply it later.
             _calibEnabled[(int)side] = enabled;
-            _device[(int)side, 0]?.SetCalibEnabled(enabled);
-            _device[(int)side, 1]?.SetCalibEnabled(enabled);
+            _deviceModels[(int)side, 0]?.SetCalibEnabled(enabled);
+            _deviceModels[(int)side, 1]?.SetCalibEnabled(enabled);
         }
     }
 
