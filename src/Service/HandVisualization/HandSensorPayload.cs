@@ -16,21 +16,21 @@ namespace Spine.Service.HandVisualization
             EnsureSize(raw);
 
             // 17 kept slots × 4 = 68 floats. Floats past index 71 in the input are ignored.
-            var filtered = new float[68];
+            var filtered = new float[HandConstants.FilteredSensorFloatCount];
             int rawOffset = 0;
             int filteredOffset = 0;
 
-            for (int i = 0; i < 18; i++)
+            for (int i = 0; i < HandConstants.RawSensorSlotCount; i++)
             {
                 // Slot 14 covers floats 56 to 59. Skipping them moves slot 15 to output position
                 // 14.
-                if (i == 14)
+                if (i == HandConstants.SkippedRawSlotIndex)
                 {
-                    rawOffset += 4;
+                    rawOffset += HandConstants.QuaternionFloatCount;
                     continue;
                 }
 
-                for (int k = 0; k < 4; k++)
+                for (int k = 0; k < HandConstants.QuaternionFloatCount; k++)
                 {
                     filtered[filteredOffset++] = raw[rawOffset++];
                 }
@@ -46,15 +46,15 @@ namespace Spine.Service.HandVisualization
         {
             EnsureSize(raw);
 
-            var result = new Quaternion[17];
+            var result = new Quaternion[HandConstants.SensorBoneCount];
             int rawOffset = 0;
             int outOffset = 0;
 
-            for (int i = 0; i < 18; i++)
+            for (int i = 0; i < HandConstants.RawSensorSlotCount; i++)
             {
-                if (i == 14)
+                if (i == HandConstants.SkippedRawSlotIndex)
                 {
-                    rawOffset += 4;
+                    rawOffset += HandConstants.QuaternionFloatCount;
                     continue;
                 }
 
@@ -63,7 +63,7 @@ namespace Spine.Service.HandVisualization
                 float x = raw[rawOffset + 1];
                 float y = raw[rawOffset + 2];
                 float z = raw[rawOffset + 3];
-                rawOffset += 4;
+                rawOffset += HandConstants.QuaternionFloatCount;
 
                 // Quaternion.Normalize on an all-zero slot divides by zero and gives NaN
                 // components.
@@ -81,10 +81,10 @@ namespace Spine.Service.HandVisualization
             }
 
             // Throws when the input is shorter than 72 floats. A longer array is accepted.
-            if (raw.Length < 18 * 4)
+            if (raw.Length < HandConstants.RawSensorFloatCount)
             {
                 throw new ArgumentException(
-                    $"raw payload too short: expected at least {18 * 4} floats, got {raw.Length}",
+                    $"raw payload too short: expected at least {HandConstants.RawSensorFloatCount} floats, got {raw.Length}",
                     nameof(raw));
             }
         }
