@@ -200,14 +200,14 @@ void main()
                     v, BufferUsageARB.StaticDraw);
 
             // Layout: pos(3) + norm(3) + boneIdx(4) + weight(4) = 14 floats = 56 bytes stride
-            uint stride2 = 14 * sizeof(float); // 56 bytes
-            _gl.VertexAttribPointer(0, 3, VertexAttribPointerType.Float, false, stride2, (void*)(0 * sizeof(float)));
+            uint stride = 14 * sizeof(float); // 56 bytes
+            _gl.VertexAttribPointer(0, 3, VertexAttribPointerType.Float, false, stride, (void*)(0 * sizeof(float)));
             _gl.EnableVertexAttribArray(0);
-            _gl.VertexAttribPointer(1, 3, VertexAttribPointerType.Float, false, stride2, (void*)(3 * sizeof(float)));
+            _gl.VertexAttribPointer(1, 3, VertexAttribPointerType.Float, false, stride, (void*)(3 * sizeof(float)));
             _gl.EnableVertexAttribArray(1);
-            _gl.VertexAttribPointer(2, 4, VertexAttribPointerType.Float, false, stride2, (void*)(6 * sizeof(float)));
+            _gl.VertexAttribPointer(2, 4, VertexAttribPointerType.Float, false, stride, (void*)(6 * sizeof(float)));
             _gl.EnableVertexAttribArray(2);
-            _gl.VertexAttribPointer(3, 4, VertexAttribPointerType.Float, false, stride2, (void*)(10 * sizeof(float)));
+            _gl.VertexAttribPointer(3, 4, VertexAttribPointerType.Float, false, stride, (void*)(10 * sizeof(float)));
             _gl.EnableVertexAttribArray(3);
 
             _gl.BindBuffer(BufferTargetARB.ElementArrayBuffer, _skinEbo);
