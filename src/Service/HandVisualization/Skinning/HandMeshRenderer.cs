@@ -200,7 +200,7 @@ void main()
                     v, BufferUsageARB.StaticDraw);
 
             // Layout: pos(3) + norm(3) + boneIdx(4) + weight(4) = 14 floats = 56 bytes stride
-            uint stride = 14 * sizeof(float); // 56 bytes
+            uint stride = ModelVertex.FloatsPerVertex * sizeof(float); // 56 bytes
             _gl.VertexAttribPointer(0, 3, VertexAttribPointerType.Float, false, stride, (void*)(0 * sizeof(float)));
             _gl.EnableVertexAttribArray(0);
             _gl.VertexAttribPointer(1, 3, VertexAttribPointerType.Float, false, stride, (void*)(3 * sizeof(float)));
@@ -224,7 +224,7 @@ void main()
             _meshesLoaded = true;
             // This log line assumes 14 floats per vertex and three indices per triangle. For
             // example, 1400 floats and 600 indices log as 100 verts and 200 tris.
-            _log?.Invoke($"Load: {verts.Length/14} verts, {skinIdx.Length/3} tris, bones={_inverseBind.Length}");
+            _log?.Invoke($"Load: {verts.Length/ModelVertex.FloatsPerVertex} verts, {skinIdx.Length/3} tris, bones={_inverseBind.Length}");
         }
 
         private void DeleteSkinBuffers()
