@@ -63,16 +63,16 @@ public sealed class SkinnedGltfAsset : IModelAsset
     }
 
     public static SkinnedGltfAsset Load(string path) =>
-        FromModel(ModelRoot.Load(path, _read));
+        FromModel(ModelRoot.Load(path, _readSettings));
 
     public static SkinnedGltfAsset LoadFromStream(Stream stream) =>
-        FromModel(ModelRoot.ReadGLB(stream, _read));
+        FromModel(ModelRoot.ReadGLB(stream, _readSettings));
 
     /// <summary>
     /// glTF validation is skipped, so malformed files surface as exceptions from accessors below
     /// rather than at load.
     /// </summary>
-    private static readonly ReadSettings _read = new() { Validation = SharpGLTF.Validation.ValidationMode.Skip };
+    private static readonly ReadSettings _readSettings = new() { Validation = SharpGLTF.Validation.ValidationMode.Skip };
 
     // Position (3), normal (3), joint indices (4), weights (4).
     public const int FloatsPerVertex = 14;
