@@ -93,8 +93,7 @@ public sealed class GltfHandPose
                 var restWorld = Quaternion.Normalize(parentWorld * _restRot[b]);
                 // The delta is relative to where the bone would sit at rest under its current
                 // parent, not to the parent's tracked rotation.
-                var rel = Quaternion.Normalize(Quaternion.Inverse(restWorld) * world[b]);
-                local[b] = rel;
+                local[b] = Quaternion.Normalize(Quaternion.Inverse(restWorld) * world[b]);
             }
             else
             {
