@@ -62,11 +62,11 @@ public partial class GloveDeviceFeedbackControl : UserControl
         }
 
         var x = e.GetPosition(control).X;
-        var l = System.Math.Clamp(x / width, 0.0, 1.0);
+        var fraction = System.Math.Clamp(x / width, 0.0, 1.0);
         // The fraction of the bar width maps to levels 0 to 3, which match the ComboBox indices.
         // On the 160-wide bar, x=40 gives 0.75 and rounds to level 1; x=80 gives 1.5 and rounds
         // away from zero to level 2.
-        item.Level = (int)System.Math.Round(l * 3, System.MidpointRounding.AwayFromZero);
+        item.Level = (int)System.Math.Round(fraction * 3, System.MidpointRounding.AwayFromZero);
     }
 
     private void OnCloseClick(object? sender, RoutedEventArgs e)
