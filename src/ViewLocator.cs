@@ -38,8 +38,7 @@ public class ViewLocator : IDataTemplate
         if (viewType is not null)
         {
             // The view type needs a public parameterless constructor, or CreateInstance throws.
-            var control = (Control)Activator.CreateInstance(viewType)!;
-            return control;
+            return (Control)Activator.CreateInstance(viewType)!;
         }
 
         return new TextBlock { Text = "Not Found: " + viewTypeName };
