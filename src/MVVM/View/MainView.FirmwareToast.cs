@@ -12,9 +12,9 @@ namespace Spine.MVVM.View;
 
 public partial class MainView : UserControl
 {
-    private class MainViewBuilder
+    private class FirmwareToastBuilder
     {
-        public static object BuildView(IServiceProvider serviceProvider) {
+        public static object BuildFirmwareToast(IServiceProvider serviceProvider) {
             var toast = new Border
             {
                 Width = 500.0,
