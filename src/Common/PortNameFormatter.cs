@@ -49,7 +49,7 @@ public static class PortNameFormatter
             }
 
             // Any USB-prefixed name not matching the expected shape falls back to plain "USB".
-            return $"USB";
+            return "USB";
         }
 
         // Linux and macOS direct access: strip directory, keep filename only.

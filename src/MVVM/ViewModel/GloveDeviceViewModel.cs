@@ -384,7 +384,7 @@ namespace Spine.MVVM.ViewModel
                 });
             }
 
-            if (e.PropertyName == nameof(GloveDevice.ConnectionStatusText))
+            if (e.PropertyName == nameof(GloveDevice.ConnectButtonText))
             {
                 Dispatcher.UIThread.Post(() =>
                 {

@@ -47,12 +47,12 @@ public class GloveDevice : INotifyPropertyChanged, IDisposable
             {
                 _isConnected = value;
                 // The field changes at once on the calling thread, but the notifications are
-                // queued to the UI thread, so bindings see the change later. ConnectionStatusText
+                // queued to the UI thread, so bindings see the change later. ConnectButtonText
                 // and both battery members derive from this flag and are raised with it.
                 Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     OnPropertyChanged(nameof(IsConnected));
-                    OnPropertyChanged(nameof(ConnectionStatusText));
+                    OnPropertyChanged(nameof(ConnectButtonText));
                     OnPropertyChanged(nameof(HasBatteryInfo));
                     OnPropertyChanged(nameof(BatteryPercentageText));
 
@@ -323,7 +323,7 @@ public class GloveDevice : INotifyPropertyChanged, IDisposable
     /// Returns the action label, not the state: the disconnect label while connected, the connect
     /// label otherwise.
     /// </summary>
-    public string ConnectionStatusText => IsConnected ? "연결 해제" : "연결";
+    public string ConnectButtonText => IsConnected ? "연결 해제" : "연결";
 
     public void ResetBatteryInfo()
     {
@@ -356,7 +356,7 @@ public class GloveDevice : INotifyPropertyChanged, IDisposable
         {
             OnPropertyChanged(nameof(HasBatteryInfo));
             OnPropertyChanged(nameof(BatteryPercentageText));
-            OnPropertyChanged(nameof(ConnectionStatusText));
+            OnPropertyChanged(nameof(ConnectButtonText));
             GloveDevicePropChanged?.Invoke();
         });
     }
