@@ -9,7 +9,7 @@ namespace Spine.Service.HandVisualization.Skinning;
 /// Skinned mesh from a .glb, skinned by linear-blend weights.
 ///
 /// Owns only asset data: the rest bone pose from the glTF nodes, the inverse bind matrices,
-/// and the baked vertex stream. Runtime pose composition/upload lives in SkinnedHandMesh.
+/// and the baked vertex stream. Runtime pose composition/upload lives in GltfHandPose and HandMeshRenderer.
 /// </summary>
 public sealed class SkinnedGltfAsset : IModelAsset
 {
